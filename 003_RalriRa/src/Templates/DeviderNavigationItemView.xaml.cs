@@ -1,0 +1,16 @@
+using Xamarin.Forms.Xaml;
+
+namespace RalriRa.Templates
+{
+    [XamlFilePath("Templates\\DeviderNavigationItemView.xaml")]
+    public partial class DeviderNavigationItemView
+    {
+        /// <summary>
+        /// The cell is disabled in XAML, so the separator bar stays unselectable.
+        /// </summary>
+        public DeviderNavigationItemView()
+        {
+            InitializeComponent();
+        }
+    }
+}

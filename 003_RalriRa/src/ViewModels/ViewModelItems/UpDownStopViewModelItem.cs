@@ -1,0 +1,245 @@
+using System;
+using System.ComponentModel;
+using System.Windows.Input;
+using Model.ControlItems;
+using RalriRa.Icons;
+using RalriRa.Templates;
+using Xamarin.Forms;
+
+namespace RalriRa.ViewModels.ViewModelItems
+{
+    /// <summary>
+    /// Each press of Up or Down starts a one-second timer that moves Value by StepSize and writes
+    /// it to the device until Stop, a limit or the opposite direction ends it.
+    /// </summary>
+    public class UpDownStopViewModelItem : ControlViewModelItemBase
+    {
+        #region Fields
+
+        private bool _isDownAvailable = true;
+        private bool _isUpAvailable = true;
+
+        #endregion
+
+        #region Properties
+
+        public ICommand DownCommand { get; private set; }
+        public ICommand StopDownCommand { get; private set; }
+        public ICommand UpCommand { get; private set; }
+        public ICommand StopUpCommand { get; private set; }
+        public FileImageSource StopButtonImageSource => IconNames.GetSingleFileImageSource("Stop", ControlItemsModel.Color);
+        public FileImageSource UpButtonImageSource => IconNames.GetSingleFileImageSource("Up", ControlItemsModel.Color);
+        public FileImageSource DownButtonImageSource => IconNames.GetSingleFileImageSource("Down", ControlItemsModel.Color);
+
+        public FileImageSource ImageSource
+        {
+            get
+            {
+                // Value divided by StepSize picks the icon frame; a result past the last frame or
+                // a negative Value gives an empty image instead of an index error.
+                if (Value / StepSize > IconNames.GetMultipleFileImageSources(ControlItemsModel.IconName, ControlItemsModel.Color).Count - 1 || Value < 0)
+                {
+                    return new FileImageSource();
+                }
+
+                // Integer division, so with StepSize 25 a Value of 60 shows frame 2.
+                var imageSourceValue = Value / StepSize;
+
+                return IconNames.GetMultipleFileImageSources(ControlItemsModel.IconName, ControlItemsModel.Color)[imageSourceValue];
+            }
+        }
+
+        /// <summary>
+        /// Up lowers the value, so it dims at the minimum and Down dims at the maximum.
+        /// </summary>
+        public double UpOpactiy => Value <= MinValue ? 0.25 : 1;
+
+        public double DownOpacity => Value >= MaxValue ? 0.25 : 1;
+
+        public bool IsDownAvailable
+        {
+            get => _isDownAvailable;
+            set
+            {
+                if (_isDownAvailable == value)
+                {
+                    return;
+                }
+
+                _isDownAvailable = value;
+                NotifyPropertyChanged();
+                NotifyPropertyChanged(() => IsStopDownAvailable);
+            }
+        }
+
+        /// <summary>
+        /// Stop replaces the button while its direction is running, hence the plain inverse.
+        /// </summary>
+        public bool IsStopDownAvailable => !_isDownAvailable;
+
+        public bool IsUpAvailable
+        {
+            get => _isUpAvailable;
+            set
+            {
+                if (_isUpAvailable == value)
+                {
+                    return;
+                }
+
+                _isUpAvailable = value;
+                NotifyPropertyChanged();
+                NotifyPropertyChanged(() => IsStopUpAvailable);
+            }
+        }
+
+        public bool IsStopUpAvailable => !_isUpAvailable;
+
+        #endregion
+
+        #region Constructor
+
+        public UpDownStopViewModelItem() : this(null, -1)
+        {
+        }
+
+        public UpDownStopViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+        {
+            ContentView = new UpDownStopControlItemView();
+
+            DownCommand = new Command(OnDownCommand);
+            StopDownCommand = new Command(OnStopDownCommand);
+            UpCommand = new Command(OnUpCommand);
+            StopUpCommand = new Command(OnStopUpCommand);
+        }
+
+
+        #endregion
+
+        #region Protected methods
+
+        protected override void ControlItemsModelOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
+        {
+            switch (propertyChangedEventArgs.PropertyName)
+            {
+                // Device updates are ignored while either direction is running, so a read-back
+                // cannot fight the timer's own steps.
+                case nameof(ControlItemsModel.PresentValue) when !IsStopDownAvailable && !IsStopUpAvailable:
+                    if (ControlItemsModel.PresentValue.Equals(Value))
+                    {
+                        return;
+                    }
+
+                    Value = ControlItemsModel.PresentValue;
+                    UpdatePercentStates(true);
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        #endregion
+
+        #region Private methods
+
+        private void UpdatePercentStates(bool updateImageSource = false)
+        {
+            if (updateImageSource)
+            {
+                NotifyPropertyChanged(() => ImageSource);
+            }
+
+            NotifyPropertyChanged(() => UpOpactiy);
+            NotifyPropertyChanged(() => DownOpacity);
+            NotifyPropertyChanged(() => StringValue);
+        }
+
+        private void OnStopUpCommand(object obj)
+        {
+            IsUpAvailable = true;
+        }
+
+        private void OnUpCommand(object obj)
+        {
+            // Up is refused at the minimum or while Down is running, which keeps at most one timer
+            // moving the value.
+            if (Value <= MinValue || IsStopDownAvailable)
+            {
+                return;
+            }
+
+            IsUpAvailable = false;
+            // The timer keeps firing for as long as ReduceValue returns true.
+            Device.StartTimer(new TimeSpan(0, 0, 1), ReduceValue);
+        }
+        private void OnStopDownCommand(object obj)
+        {
+            IsDownAvailable = true;
+        }
+
+        private void OnDownCommand(object obj)
+        {
+            if (Value >= MaxValue || IsStopUpAvailable)
+            {
+                return;
+            }
+
+            IsDownAvailable = false;
+            Device.StartTimer(new TimeSpan(0, 0, 1), RaiseValue);
+        }
+
+        private bool ReduceValue()
+        {
+            // Reaching the minimum releases Up and ends the timer on this tick without a further
+            // step.
+            if (Value <= MinValue)
+            {
+                IsUpAvailable = true;
+            }
+
+            // Stop sets IsUpAvailable back to true, which ends the timer here; the second test
+            // ends it if Down is running.
+            if (IsUpAvailable || !IsDownAvailable)
+            {
+                return false;
+            }
+
+            // There is no clamp, so a StepSize that does not divide the range can step once past
+            // the limit before the next tick stops.
+            Value -= StepSize;
+            ModulesService.Write(ControlItemsModel, Value, 1);
+            UpdatePercentStates(true);
+
+            return true;
+        }
+
+        private bool RaiseValue()
+        {
+            // Mirror of ReduceValue for the Down direction, stopping at the maximum.
+            if (Value >= MaxValue)
+            {
+                IsDownAvailable = true;
+            }
+
+            if (IsDownAvailable || !IsUpAvailable)
+            {
+                return false;
+            }
+
+            Value += StepSize;
+            ModulesService.Write(ControlItemsModel, Value, 1);
+            UpdatePercentStates(true);
+
+            return true;
+        }
+
+        #endregion
+
+        #region Public methods
+        public override void UpdateViewValues()
+        {
+        }
+
+        #endregion
+    }
+}
