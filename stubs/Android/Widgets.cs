@@ -1,0 +1,310 @@
+// Stand-in for Android (Android.Widget): text, buttons, switches, spinners, list views with adapters, and toasts (logged).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.Content;
+using Android.Views;
+using AndroidPlatform = Xamarin.Forms.Platform.Android.Platform;
+
+namespace Android.Widget
+{
+    public class TextView : View
+    {
+        public TextView(Context context) : base(context)
+        {
+        }
+
+        public string Text { get; set; } = string.Empty;
+    }
+
+    public class EditText : TextView
+    {
+        public EditText(Context context) : base(context)
+        {
+        }
+    }
+
+    public class Button : TextView
+    {
+        public Button(Context context) : base(context)
+        {
+        }
+    }
+
+    public class CompoundButton : Button
+    {
+        private bool _checked;
+
+        public CompoundButton(Context context) : base(context)
+        {
+        }
+
+        /// <summary>
+        /// A change raises CheckedChange, whether set by code or by a tap.
+        /// </summary>
+        public bool Checked
+        {
+            get => _checked;
+            set
+            {
+                if (_checked == value)
+                {
+                    return;
+                }
+                _checked = value;
+                CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
+            }
+        }
+
+        public event EventHandler<CheckedChangeEventArgs> CheckedChange;
+
+        /// <summary>
+        /// A tap toggles the button, then raises Click.
+        /// </summary>
+        public override bool PerformClick()
+        {
+            Checked = !Checked;
+            return base.PerformClick();
+        }
+
+        public class CheckedChangeEventArgs : EventArgs
+        {
+            public CheckedChangeEventArgs(bool isChecked)
+            {
+                IsChecked = isChecked;
+            }
+
+            public bool IsChecked { get; }
+        }
+    }
+
+    public class Switch : CompoundButton
+    {
+        public Switch(Context context) : base(context)
+        {
+        }
+    }
+
+    public class ImageView : View
+    {
+        public ImageView(Context context) : base(context)
+        {
+        }
+    }
+
+    public class LinearLayout : ViewGroup
+    {
+        public LinearLayout(Context context) : base(context)
+        {
+        }
+    }
+
+    public abstract class BaseAdapter
+    {
+        public abstract int Count { get; }
+        public abstract long GetItemId(int position);
+        public abstract View GetView(int position, View convertView, ViewGroup parent);
+    }
+
+    public abstract class BaseAdapter<T> : BaseAdapter
+    {
+        public abstract T this[int position] { get; }
+    }
+
+    /// <summary>
+    /// Shows each item's text in a TextView; the layout resources are not used.
+    /// </summary>
+    public class ArrayAdapter<T> : BaseAdapter<T>
+    {
+        private readonly Context _context;
+        private readonly List<T> _objects;
+
+        public ArrayAdapter(Context context, int textViewResourceId, IList<T> objects)
+        {
+            _context = context;
+            _objects = objects.ToList();
+        }
+
+        public override int Count => _objects.Count;
+
+        public override T this[int position] => _objects[position];
+
+        public T GetItem(int position) => _objects[position];
+
+        public override long GetItemId(int position) => position;
+
+        public override View GetView(int position, View convertView, ViewGroup parent)
+        {
+            var view = convertView as TextView ?? new TextView(_context);
+            view.Text = _objects[position]?.ToString();
+            return view;
+        }
+
+        public void SetDropDownViewResource(int resource)
+        {
+        }
+    }
+
+    public class AdapterView : ViewGroup
+    {
+        public AdapterView(Context context) : base(context)
+        {
+        }
+
+        public event EventHandler<ItemClickEventArgs> ItemClick;
+        public event EventHandler<ItemSelectedEventArgs> ItemSelected;
+
+        /// <summary>
+        /// A tap on a row: raises ItemClick. In a ListView the position counts the header views.
+        /// </summary>
+        public bool PerformItemClick(View view, int position, long id)
+        {
+            ItemClick?.Invoke(this, new ItemClickEventArgs(this, view, position, id));
+            return ItemClick != null;
+        }
+
+        protected void OnItemSelected(int position, long id)
+        {
+            ItemSelected?.Invoke(this, new ItemSelectedEventArgs(this, null, position, id));
+        }
+
+        public class ItemClickEventArgs : EventArgs
+        {
+            public ItemClickEventArgs(AdapterView parent, View view, int position, long id)
+            {
+                Parent = parent;
+                View = view;
+                Position = position;
+                Id = id;
+            }
+
+            public AdapterView Parent { get; }
+            public View View { get; }
+            public int Position { get; }
+            public long Id { get; }
+        }
+
+        public class ItemSelectedEventArgs : ItemClickEventArgs
+        {
+            public ItemSelectedEventArgs(AdapterView parent, View view, int position, long id) : base(parent, view, position, id)
+            {
+            }
+        }
+    }
+
+    public class Spinner : AdapterView
+    {
+        private BaseAdapter _adapter;
+
+        public Spinner(Context context) : base(context)
+        {
+        }
+
+        /// <summary>
+        /// A new adapter selects its first item, without ItemSelected.
+        /// </summary>
+        public BaseAdapter Adapter
+        {
+            get => _adapter;
+            set
+            {
+                _adapter = value;
+                SelectedItemPosition = value?.Count > 0 ? 0 : -1;
+            }
+        }
+
+        public int SelectedItemPosition { get; private set; } = -1;
+
+        /// <summary>
+        /// A pick, by code or by the user: raises ItemSelected when it selects another item.
+        /// </summary>
+        public void SetSelection(int position)
+        {
+            if (position == SelectedItemPosition || position < 0 || position >= (_adapter?.Count ?? 0))
+            {
+                return;
+            }
+            SelectedItemPosition = position;
+            OnItemSelected(position, _adapter.GetItemId(position));
+        }
+    }
+
+    /// <summary>
+    /// Rows are laid out on the main thread after an adapter is set: GetView is asked for every
+    /// position in order, and the view of a row is handed back as convertView to the row VisibleRows
+    /// further down, as when the list is scrolled to its end. The views of the last VisibleRows rows
+    /// stay as children.
+    /// </summary>
+    public class ListView : AdapterView
+    {
+        public const int VisibleRows = 8;
+        private BaseAdapter _adapter;
+        private bool _layoutPending;
+
+        public ListView(Context context) : base(context)
+        {
+        }
+
+        public BaseAdapter Adapter
+        {
+            get => _adapter;
+            set
+            {
+                _adapter = value;
+                if (!_layoutPending)
+                {
+                    _layoutPending = true;
+                    Post(new Java.Lang.Runnable(LayoutRows));
+                }
+            }
+        }
+
+        public bool FastScrollEnabled { get; set; }
+        public bool ItemsCanFocus { get; set; }
+        public int FirstVisiblePosition { get; private set; }
+        public int HeaderViewsCount { get; private set; }
+
+        // Header views are counted in the positions of ItemClick, and not drawn.
+        public void AddHeaderView(View view) => HeaderViewsCount++;
+
+        public void SetSelection(int position) => FirstVisiblePosition = Math.Max(0, position);
+
+        private void LayoutRows()
+        {
+            _layoutPending = false;
+            RemoveAllViews();
+            var rows = new View[_adapter?.Count ?? 0];
+            for (var position = 0; position < rows.Length; position++)
+            {
+                rows[position] = _adapter.GetView(position, position >= VisibleRows ? rows[position - VisibleRows] : null, this);
+            }
+            foreach (var row in rows.Skip(rows.Length - VisibleRows).Where(x => x != null))
+            {
+                AddView(row);
+            }
+        }
+    }
+
+    public enum ToastLength
+    {
+        Short = 0,
+        Long = 1
+    }
+
+    /// <summary>
+    /// Show writes the text to the log.
+    /// </summary>
+    public class Toast
+    {
+        private readonly string _text;
+
+        private Toast(string text)
+        {
+            _text = text;
+        }
+
+        public static Toast MakeText(Context context, string text, ToastLength duration) => new Toast(text);
+
+        public void Show() => AndroidPlatform.WriteLog("Toast: " + _text);
+    }
+}

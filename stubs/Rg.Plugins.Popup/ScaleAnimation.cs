@@ -1,0 +1,23 @@
+// Stand-in for Rg.Plugins.Popup: the animation settings a popup declares; nothing is drawn here.
+using Xamarin.Forms;
+
+namespace Rg.Plugins.Popup.Animations
+{
+    public enum MoveAnimationOptions
+    {
+        Center
+    }
+
+    public class ScaleAnimation
+    {
+        public MoveAnimationOptions PositionIn { get; set; }
+        public MoveAnimationOptions PositionOut { get; set; }
+        public double ScaleIn { get; set; }
+        public double ScaleOut { get; set; }
+        public uint DurationIn { get; set; }
+        public uint DurationOut { get; set; }
+        public Easing EasingIn { get; set; }
+        public Easing EasingOut { get; set; }
+        public bool HasBackgroundAnimation { get; set; }
+    }
+}
