@@ -399,7 +399,7 @@ namespace Services.Modules
             {
                 new ControlItemModel(
                     -1,
-                    ModbusDatapointType.SpecialFunctions,
+                    ModbusDatapointType.SpecialFunction,
                     null,
                     null,
                     null,
@@ -470,7 +470,7 @@ namespace Services.Modules
             // items starting at the lowest number. This covers them all only if their numbers are
             // contiguous.
             var minFirstPollingNumber = _activeDps.Select(x => x.DatapointNumber).Min();
-            var request = PreparePollingBytes(minFirstPollingNumber, ModbusDatapointType.Coil, _activeDps.Count);
+            var request = PreparePollingBytes(minFirstPollingNumber, ModbusDatapointType.Coils, _activeDps.Count);
             _currentItems = _activeDps;
             _currentRequest = request;
             if (request != null)
@@ -744,7 +744,7 @@ namespace Services.Modules
 
             // The final entry is the special-functions item for datapoint 0. It needs translation
             // keys 12 and 111 to be present, or a KeyNotFoundException is thrown.
-            _completeModulesList.Add(new ControlItemModel(0, ModbusDatapointType.SpecialFunctions, new List<string> { translations[12] }, new List<string> { translations[111] }, new List<string> { string.Empty }, null, 0, 0));
+            _completeModulesList.Add(new ControlItemModel(0, ModbusDatapointType.SpecialFunction, new List<string> { translations[12] }, new List<string> { translations[111] }, new List<string> { string.Empty }, null, 0, 0));
 
             // The fallback description always polls one fixed read of 24 coils starting at 9000
             // against the complete list, and no per-item requests are built.
@@ -764,7 +764,7 @@ namespace Services.Modules
         {
             _pollRequests = new List<KeyValuePair<byte[], List<ControlItemModel>>>
             {
-                new KeyValuePair<byte[], List<ControlItemModel>>(PreparePollingBytes(9000, ModbusDatapointType.Coil, 24), _completeModulesList)
+                new KeyValuePair<byte[], List<ControlItemModel>>(PreparePollingBytes(9000, ModbusDatapointType.Coils, 24), _completeModulesList)
             };
         }
 
@@ -852,10 +852,10 @@ namespace Services.Modules
             {
                 switch (item.DatapointType)
                 {
-                    case ModbusDatapointType.Coil:
+                    case ModbusDatapointType.Coils:
                         functionType = FunctionTypes.WriteSingleCoil;
                         break;
-                    case ModbusDatapointType.HoldingRegister:
+                    case ModbusDatapointType.HoldingRegisters:
                         // Int4U and Int8U holding registers are written with the multiple-coils
                         // function instead of a single-register write.
                         if (item.DataType == typeof(CommonLib.Datatypes.Int4U) || item.DataType == typeof(CommonLib.Datatypes.Int8U))
@@ -867,8 +867,8 @@ namespace Services.Modules
                             functionType = FunctionTypes.WriteSingleRegister;
                         }
                         break;
-                    case ModbusDatapointType.SpecialFunctions:
-                        functionType = FunctionTypes.SpecialFunctions;
+                    case ModbusDatapointType.SpecialFunction:
+                        functionType = FunctionTypes.SpezialFunction;
                         break;
                     // Unsupported datapoint types are dropped without queuing anything.
                     default:

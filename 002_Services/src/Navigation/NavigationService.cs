@@ -1,7 +1,6 @@
 using CommonLib.Base.ViewModels;
 using CommonLib.Base.ViewModels.Interfaces;
 using CommonLib.Enums;
-using CommonLib.Services;
 using Services.Base;
 using Services.Navigation.Interfaces;
 using Services.ServiceHelper.Navigation;

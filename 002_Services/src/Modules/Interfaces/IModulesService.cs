@@ -88,7 +88,7 @@ namespace Services.Modules.Interfaces
         /// <param name="device">The device.</param>
         /// <param name="subGroupName">Name of the sub group.</param>
         /// <param name="mainGroupName">Name of the main group.</param>
-        void StartPolling(Device device, string subGroupName, string mainGroupName);
+        void StartPolling(Device device, string subGroupName = null, string mainGroupName = null);
 
         /// <summary>
         /// Writes the specified item.
@@ -97,7 +97,7 @@ namespace Services.Modules.Interfaces
         /// <param name="newValue">The new value.</param>
         /// <param name="count">The count.</param>
         /// <param name="specialFunctionValue">List of special functions</param>
-        void Write(ControlItemModel item, int newValue, int count, List<string> specialFunctionValue = null);
+        void Write(ControlItemModel item, int newValue, int count = 1, List<string> specialFunctionValue = null);
 
         /// <summary>
         /// Writes the ir remote package.

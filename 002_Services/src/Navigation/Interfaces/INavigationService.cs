@@ -46,7 +46,7 @@ namespace Services.Navigation.Interfaces
         /// </summary>
         /// <param name="targetType">The target type.</param>
         /// <param name="args">The arguments needed for some pages</param>
-        void NavigateTo(Type targetType, object[] args);
+        void NavigateTo(Type targetType, object[] args = null);
 
         /// <summary>
         /// Navigates to specific the page.
