@@ -2,7 +2,6 @@ using Xamarin.Forms.Xaml;
 
 namespace RalriRa.Templates
 {
-    [XamlFilePath("Templates\\ControlItemView.xaml")]
     public partial class ControlItemView
     {
         /// <summary>

@@ -2,7 +2,6 @@ using Xamarin.Forms.Xaml;
 
 namespace RalriRa.Templates
 {
-    [XamlFilePath("Templates\\DeviderNavigationItemView.xaml")]
     public partial class DeviderNavigationItemView
     {
         /// <summary>

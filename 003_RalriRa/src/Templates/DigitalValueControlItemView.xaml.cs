@@ -2,7 +2,6 @@ using Xamarin.Forms.Xaml;
 
 namespace RalriRa.Templates
 {
-    [XamlFilePath("Templates\\DigitalValueControlItemView.xaml")]
     public partial class DigitalValueControlItemView
     {
         /// <summary>

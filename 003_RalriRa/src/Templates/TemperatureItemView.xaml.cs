@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using RalriRa.ViewModels.SE_Actions;
 
 namespace RalriRa.Templates
 {

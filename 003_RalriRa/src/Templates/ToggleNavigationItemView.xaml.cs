@@ -4,7 +4,6 @@ using Xamarin.Forms.Xaml;
 
 namespace RalriRa.Templates
 {
-    [XamlFilePath("Templates\\ToggleNavigationItemView.xaml")]
     public partial class ToggleNavigationItemView : ViewCell
     {
         public ToggleNavigationItemView ()

@@ -91,7 +91,7 @@ namespace RalriRa.ViewModels
         /// </summary>
         private async void Initialize()
         {
-            // The activity indicator stays on until the modules service reports DataReceived; if
+            // The activity indicator stays on until the modules service reports ReadyToShow; if
             // the connection is off it is never cleared here.
             StartActivity();
             // Handlers are attached before the early return so a later connection state change
@@ -153,7 +153,7 @@ namespace RalriRa.ViewModels
 
         /// <summary>
         /// Repeated notifications of the same state are ignored; OnSleep resets the last state to
-        /// InProgress so the first state after resume is always handled.
+        /// None so the first state after resume is always handled.
         /// </summary>
         private void OnConnectionServiceStateChanged(ConnectionServiceStates connectionServiceState)
         {
@@ -168,9 +168,9 @@ namespace RalriRa.ViewModels
                 return;
             }
 
-            // Only leaves when this control view is still the visible detail page, so a Disabled
+            // Only leaves when this control view is still the visible detail page, so a ConnectionOff
             // state raised after navigating elsewhere does not force the welcome view.
-            if (connectionServiceState == ConnectionServiceStates.Disabled &&
+            if (connectionServiceState == ConnectionServiceStates.ConnectionOff &&
                 _navigationService.ActiveDetailPage.GetType() == typeof(ControlView))
             {
                 Device.BeginInvokeOnMainThread(Disconnect);
@@ -179,15 +179,15 @@ namespace RalriRa.ViewModels
 
         private void ModulesServiceStateChanged(ModulesServiceStates moduleServiceState)
         {
-            // Initialized rebuilds the whole list from the current module list; DataReceived only
+            // ModulesLoaded rebuilds the whole list from the current module list; ReadyToShow only
             // clears the activity indicator.
-            if (moduleServiceState == ModulesServiceStates.Initialized)
+            if (moduleServiceState == ModulesServiceStates.ModulesLoaded)
             {
                 InitListViewItems();
                 return;
             }
 
-            if (moduleServiceState == ModulesServiceStates.DataReceived)
+            if (moduleServiceState == ModulesServiceStates.ReadyToShow)
             {
                 StopActivity();
             }
@@ -222,9 +222,9 @@ namespace RalriRa.ViewModels
 
             ListViewItems = new List<ControlViewModelItemBase>();
             var holdingRegisters = _modulesService.ModulesList
-                .Where(x => x.DatapointType == ModbusDatapointType.HoldingRegister && x.IconName != null).ToList();
+                .Where(x => x.DatapointType == ModbusDatapointType.HoldingRegisters && x.IconName != null).ToList();
             var inputRegisters = _modulesService.ModulesList
-                .Where(x => x.DatapointType == ModbusDatapointType.InputRegister && x.IconName != null).ToList();
+                .Where(x => x.DatapointType == ModbusDatapointType.InputRegisters && x.IconName != null).ToList();
             foreach (var holdingRegisterModel in holdingRegisters)
             {
                 switch (holdingRegisterModel.ControlType)
@@ -274,9 +274,9 @@ namespace RalriRa.ViewModels
             }
 
             var coils = _modulesService.ModulesList
-                .Where(x => x.DatapointType == ModbusDatapointType.Coil && x.IconName != null).ToList();
+                .Where(x => x.DatapointType == ModbusDatapointType.Coils && x.IconName != null).ToList();
             var discreteInputs = _modulesService.ModulesList
-                .Where(x => x.DatapointType == ModbusDatapointType.DiscreteInput && x.IconName != null).ToList();
+                .Where(x => x.DatapointType == ModbusDatapointType.DiscreteInputs && x.IconName != null).ToList();
             foreach (var holdingRegisterModel in coils)
             {
                 // Coils and discrete inputs become items only when their control type is
@@ -350,9 +350,9 @@ namespace RalriRa.ViewModels
         /// </summary>
         public override async Task OnSleep()
         {
-            // Resetting the last state to InProgress makes sure the next real state is not
+            // Resetting the last state to None makes sure the next real state is not
             // filtered out as a duplicate after resume.
-            _lastConnectionServiceState = ConnectionServiceStates.InProgress;
+            _lastConnectionServiceState = ConnectionServiceStates.None;
             // Events are detached before the await so no handler runs against a connection that is
             // being closed.
             DetachEvents();

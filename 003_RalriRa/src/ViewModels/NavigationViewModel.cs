@@ -165,7 +165,7 @@ namespace RalriRa.ViewModels
         {
             switch (moduleServiceState)
             {
-                case ModulesServiceStates.ErrorNoXmlFound:
+                case ModulesServiceStates.FailedLoading:
                     if (!DetailViewModelIsControlViewModel())
                     {
                         return;
@@ -181,7 +181,7 @@ namespace RalriRa.ViewModels
                     });
                     NavigateToWelcomeViewFromControlOnly();
                     break;
-                case ModulesServiceStates.ErrorClientIsUsed:
+                case ModulesServiceStates.StoppedPolling:
                     if (!DetailViewModelIsControlViewModel())
                     {
                         return;
@@ -214,7 +214,7 @@ namespace RalriRa.ViewModels
 
         /// <summary>
         /// async void event handler. Each state is checked on its own, so one call handles at most
-        /// the matching branch. Disabled is always answered by turning the connection back on.
+        /// the matching branch. ConnectionOff is always answered by turning the connection back on.
         /// </summary>
         private async void OnConnectionServiceStateChanged(ConnectionServiceStates connectionServiceState)
         {
@@ -223,12 +223,12 @@ namespace RalriRa.ViewModels
                 return;
             }
 
-            if (connectionServiceState == ConnectionServiceStates.Disabled)
+            if (connectionServiceState == ConnectionServiceStates.ConnectionOff)
             {
                 _connectionService.EnableConnection();
             }
 
-            if (connectionServiceState == ConnectionServiceStates.Timeout)
+            if (connectionServiceState == ConnectionServiceStates.ConnectionLost)
             {
                 if (!DetailViewModelIsControlViewModel())
                 {
@@ -280,7 +280,7 @@ namespace RalriRa.ViewModels
 
             // Unlike the other errors, the welcome view is opened even if navigation is no longer
             // on the control page.
-            if (connectionServiceState == ConnectionServiceStates.NoFreeSocket)
+            if (connectionServiceState == ConnectionServiceStates.FailedToConnect)
             {
                 if (!DetailViewModelIsControlViewModel())
                 {
@@ -298,7 +298,7 @@ namespace RalriRa.ViewModels
 
             // Handled whichever page is shown. Location is enabled only after the user dismisses
             // the alert.
-            if (connectionServiceState == ConnectionServiceStates.NoLocationOn)
+            if (connectionServiceState == ConnectionServiceStates.LocationOff)
             {
                 Device.BeginInvokeOnMainThread(async () =>
                 {
@@ -369,7 +369,7 @@ namespace RalriRa.ViewModels
         }
 
         /// <summary>
-        /// Support mode hides Welcome, Settings and Language, and adds support functions plus the
+        /// Support mode hides ChangeRoom, RightLeftHandMode and Language, and adds SupportMode plus the
         /// function groups of an active SupportControlViewModel. Children are listed only for
         /// groups that are expanded.
         /// </summary>
@@ -379,21 +379,21 @@ namespace RalriRa.ViewModels
             if (!IsSupportMode)
             {
                 navigationItems.Add(new NavigationItemViewModel(_navigationService, _connectionService,
-                    _modulesService, NavigationItemTypes.Welcome));
+                    _modulesService, NavigationItemTypes.ChangeRoom));
             }
 
             navigationItems.Add(new NavigationItemViewModel(_navigationService, _connectionService,
-                _modulesService, NavigationItemTypes.Control));
+                _modulesService, NavigationItemTypes.RoomValues));
             if (StaticSettings.CanChooseTcpIpBluetooth)
             {
                 navigationItems.Add(new NavigationItemViewModel(_navigationService, _connectionService,
-                    _modulesService, NavigationItemTypes.Scanner));
+                    _modulesService, NavigationItemTypes.TcpIpMode));
             }
 
             if (!IsSupportMode)
             {
                 navigationItems.Add(new NavigationItemViewModel(_navigationService, _connectionService,
-                    _modulesService, NavigationItemTypes.Settings));
+                    _modulesService, NavigationItemTypes.RightLeftHandMode));
             }
 
             if (!IsSupportMode)
@@ -402,11 +402,11 @@ namespace RalriRa.ViewModels
             }
 
             navigationItems.Add(new NavigationItemViewModel(_navigationService, _connectionService,
-                _modulesService, NavigationItemTypes.Info));
+                _modulesService, NavigationItemTypes.HeaderInfo));
             if (IsSupportMode)
             {
                 navigationItems.Add(new NavigationItemViewModel(_navigationService, _connectionService,
-                    _modulesService, NavigationItemTypes.SupportFunctions));
+                    _modulesService, NavigationItemTypes.SupportMode));
             }
 
             if (IsSupportMode)

@@ -6,9 +6,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using CommonLib.Base.ViewModels;
 using CommonLib.Enums;
-using CommonLib.Extensions;
 using CommonLib.Helper.NinjectHelper;
-using CommonLib.Interfaces;
 using Model.ControlItems;
 using Model.Enums;
 using RalriRa.ViewModels.Interfaces;
@@ -205,7 +203,7 @@ namespace RalriRa.ViewModels
         private void OnConnectionServiceStateChanged(ConnectionServiceStates connectionServiceState)
         {
             // Repeated states are ignored, so only a transition into Disconnected navigates away.
-            // OnSleep resets the last state to Undefined so a later Disconnected is not swallowed.
+            // OnSleep resets the last state to None so a later Disconnected is not swallowed.
             if (connectionServiceState == _lastConnectionServiceState)
             {
                 return;
@@ -260,12 +258,12 @@ namespace RalriRa.ViewModels
         {
             switch (moduleServiceState)
             {
-                case ModulesServiceStates.InitializationSuccessEnded:
+                case ModulesServiceStates.ReadyToShow:
                     {
                         StopActivity();
                         break;
                     }
-                case ModulesServiceStates.PollingSuccessEnded:
+                case ModulesServiceStates.GroupsChanged:
                     {
                         NotifyPropertyChanged(() => ListViewItems);
                         break;
@@ -305,12 +303,12 @@ namespace RalriRa.ViewModels
             foreach (var item in _modulesService.ModulesList)
             {
                 ControlViewModelItemBase itemViewModel;
-                // Bit and coil points become toggles, hexadecimal ones special items, and the rest
+                // Coils and discrete inputs become toggles, special functions special items, and the rest
                 // multistate when they carry enum values, otherwise analog.
-                if (item.DatapointType == ModbusDatapointType.Bit || item.DatapointType == ModbusDatapointType.CoilStatus)
+                if (item.DatapointType == ModbusDatapointType.Coils || item.DatapointType == ModbusDatapointType.DiscreteInputs)
                 {
                     itemViewModel = new SupportToggleViewModelItem(item);
-                } else if (item.DatapointType == ModbusDatapointType.Hexadecimal)
+                } else if (item.DatapointType == ModbusDatapointType.SpecialFunction)
                 {
                     itemViewModel = new SupportSpecialViewModelItem(item);
                 } else
@@ -359,7 +357,7 @@ namespace RalriRa.ViewModels
         /// </summary>
         public override async Task OnSleep()
         {
-            _lastConnectionServiceState = ConnectionServiceStates.Undefined;
+            _lastConnectionServiceState = ConnectionServiceStates.None;
             DetachEvents();
             try
             {
@@ -400,7 +398,7 @@ namespace RalriRa.ViewModels
                 {
                     continue;
                 }
-                var mainGroupVm = new GroupsNavigationItemViewModel(_navigationService, _connectionService, _modulesService, NavigationItemTypes.MainGroup, translations[mainGroup.TranslationId], mainGroup.Name);
+                var mainGroupVm = new GroupsNavigationItemViewModel(_navigationService, _connectionService, _modulesService, NavigationItemTypes.Group, translations[mainGroup.TranslationId], mainGroup.Name);
                
                 foreach (var subGroup in mainGroup.SubGroups)
                 {
@@ -409,7 +407,7 @@ namespace RalriRa.ViewModels
                         continue;
                     }
 
-                    var subGroupVm = new GroupsNavigationItemViewModel(_navigationService, _connectionService, _modulesService, NavigationItemTypes.SubGroup, translations[subGroup.TranslationId], subGroup.Name, null, mainGroupVm);
+                    var subGroupVm = new GroupsNavigationItemViewModel(_navigationService, _connectionService, _modulesService, NavigationItemTypes.Child, translations[subGroup.TranslationId], subGroup.Name, null, mainGroupVm);
                     mainGroupVm.ChildrenViewModels.Add(subGroupVm);
 
                     foreach (var headline in subGroup.Headlines)

@@ -128,12 +128,11 @@ namespace RalriRa.ViewModels
         }
 
         /// <summary>
-        /// Only the end of discovery refreshes the nearby list, so devices found mid-scan appear
-        /// together.
+        /// Each discovered device refreshes the nearby list, so devices appear while the scan runs.
         /// </summary>
         private void ConnectionServiceOnConnectionServiceStateChanged(ConnectionServiceStates connectionServiceState)
         {
-            if (connectionServiceState == ConnectionServiceStates.DiscoveringFinished)
+            if (connectionServiceState == ConnectionServiceStates.DeviceDiscovered)
             {
                 NotifyPropertyChanged(() => DiscoveredDevices);
             }
@@ -276,7 +275,7 @@ namespace RalriRa.ViewModels
                         !string.IsNullOrEmpty(x.Name) && x.Name[0] == 1 &&
                         x.Name.Contains(Convert.ToChar(2).ToString())).ToList()
                     .Select(x => new DeviceViewModelItem(
-                        new Device(x.Name, x.Id.ToString(), DeviceType.XSeHost, null, null,
+                        new Device(x.Name, x.Id.ToString(), DeviceType.Bluetooth, null, null,
                             x), _deviceService)).ToList();
             }
         }

@@ -89,7 +89,7 @@ namespace RalriRa.ViewModels.Dialogs
         /// </summary>
         private void DoWriteBitfield()
         {
-            if (Item.ControlItemsModel.DatapointType == ModbusDatapointType.DiscreteInputOrDiscreteInput)
+            if (Item.ControlItemsModel.DatapointType == ModbusDatapointType.HoldingRegisters)
             {
                 var bitValue = 0;
                 // Entry i sets bit i, so active entries 0 and 2 give 1 + 4 = 5.

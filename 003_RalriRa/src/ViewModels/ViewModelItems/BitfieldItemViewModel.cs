@@ -53,8 +53,8 @@ namespace RalriRa.ViewModels.ViewModelItems
             Label = itemModel.MyEnum.Value[number].Text;
             _itemModel = itemModel;
 
-            // Only BitField points are editable; other types show bits read-only.
-            IsEditable = _itemModel.DatapointType == ModbusDatapointType.BitField;
+            // Only holding registers are editable; other types show bits read-only.
+            IsEditable = _itemModel.DatapointType == ModbusDatapointType.HoldingRegisters;
 
             // Mask for the bit, e.g. BitNumber 3 gives 8; a PresentValue of 12 makes it active.
             // Bits 31 and up don't fit in int.

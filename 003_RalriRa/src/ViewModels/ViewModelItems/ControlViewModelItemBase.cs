@@ -38,10 +38,10 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
             get
             {
-                // Despite the name, InputDiscrete and BitField count as writable; all other types
+                // Coils and holding registers count as writable; all other types
                 // are read-only.
-                return ControlItemsModel.DatapointType == ModbusDatapointType.InputDiscrete ||
-                       ControlItemsModel.DatapointType == ModbusDatapointType.BitField;
+                return ControlItemsModel.DatapointType == ModbusDatapointType.Coils ||
+                       ControlItemsModel.DatapointType == ModbusDatapointType.HoldingRegisters;
             }
         }
 
@@ -240,7 +240,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         /// <summary>
         /// Only support analog rows open the bit-field dialog; editing in it is allowed only for
-        /// BitField points.
+        /// holding registers.
         /// </summary>
         public async void CallBitfiledButtonClicked()
         {
@@ -250,7 +250,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             }
 
             var bitFieldDialogViewModel = new BitFieldDialogViewModel(new BitFieldDialog(), false,
-                itemViewModel, ControlItemsModel.DatapointType == ModbusDatapointType.BitField);
+                itemViewModel, ControlItemsModel.DatapointType == ModbusDatapointType.HoldingRegisters);
             await bitFieldDialogViewModel.Show();
         }
 

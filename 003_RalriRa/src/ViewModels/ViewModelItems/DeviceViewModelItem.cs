@@ -85,9 +85,8 @@ namespace RalriRa.ViewModels.ViewModelItems
                 list.Add(Resources.UpdateDpActivityList);
             }
 
-            // PIN change appears only for XSeHost devices, the type given to nearby Bluetooth
-            // entries.
-            if (_device.Type == DeviceType.XSeHost)
+            // PIN change appears only for Bluetooth devices.
+            if (_device.Type == DeviceType.Bluetooth)
             {
                 list.Add(Resources.ChangePin);
             }

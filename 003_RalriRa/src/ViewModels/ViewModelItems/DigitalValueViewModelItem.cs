@@ -51,7 +51,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public DigitalValueViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+        public DigitalValueViewModelItem(ControlItemModel controlItem, int index = -1) : base(controlItem, index)
         {
             ContentView = new DigitalValueControlItemView();
 

@@ -59,7 +59,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		public FbHoldingRegisterViewModelItem() : this(null, -1)
 		{
 		}
-		public FbHoldingRegisterViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+		public FbHoldingRegisterViewModelItem(ControlItemModel controlItem, int index = -1) : base(controlItem, index)
 		{
 			ContentView = new HoldingRegisterItemView();
 

@@ -59,7 +59,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 		}
 
-		public FbMultistateViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+		public FbMultistateViewModelItem(ControlItemModel controlItem, int index = -1) : base(controlItem, index)
 		{
 			ContentView = new MultistateItemView();
 

@@ -22,7 +22,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 		}
 
-		public InputRegisterViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+		public InputRegisterViewModelItem(ControlItemModel controlItem, int index = -1) : base(controlItem, index)
 		{
 			ContentView = new InputRegisterItemView();
 		}

@@ -67,7 +67,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 		}
 
-		public MultistateViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+		public MultistateViewModelItem(ControlItemModel controlItem, int index = -1) : base(controlItem, index)
 		{
 			ContentView = new MultistateItemView();
 			ControlItemsModel.RestartUpdate += ControlItemOnRestartUpdate;

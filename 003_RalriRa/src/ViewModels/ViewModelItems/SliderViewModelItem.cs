@@ -24,7 +24,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public SliderViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index)
+        public SliderViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index = -1)
             : base(controlItem, index)
         {
             ContentView = new SliderControlItemtemView();

@@ -19,7 +19,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public SupportAnalogViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index) : base(controlItem, index)
+        public SupportAnalogViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index = -1) : base(controlItem, index)
         {
             WriteValue = new Command(Write);
         }
@@ -31,7 +31,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         public bool Enabled
         {
-            get { return ControlItemsModel.DatapointType == Model.Enums.ModbusDatapointType.Handle; }
+            get { return ControlItemsModel.DatapointType == Model.Enums.ModbusDatapointType.HoldingRegisters; }
         }
 
         public string Name

@@ -28,7 +28,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public SupportMultistateViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index) : base(controlItem, index)
+        public SupportMultistateViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index = -1) : base(controlItem, index)
         {
             ContentView = new MultistateItemView();
             ControlItemsModel.RestartUpdate += ControlItemOnRestartUpdate;
@@ -87,7 +87,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 var model = ControlItemsModel;
                 if (model == null)
                     return false;
-                return model.DatapointType == Model.Enums.ModbusDatapointType.Handle;
+                return model.DatapointType == Model.Enums.ModbusDatapointType.HoldingRegisters;
             }
         }
 

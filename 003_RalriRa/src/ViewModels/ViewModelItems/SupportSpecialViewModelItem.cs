@@ -21,7 +21,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public SupportSpecialViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index) : base(controlItem, index)
+        public SupportSpecialViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index = -1) : base(controlItem, index)
         {
             WriteValue = new Command(Write);
             // Assigning an empty list is rejected by the setter, so this does not write.

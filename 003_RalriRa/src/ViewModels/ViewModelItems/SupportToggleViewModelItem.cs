@@ -16,7 +16,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             : this(null, -1)
         {
         }
-        public SupportToggleViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index) : base(controlItem, index)
+        public SupportToggleViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index = -1) : base(controlItem, index)
         {
 
         }
@@ -24,7 +24,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         #region View Binding
         public bool Enabled
         {
-            get { return ControlItemsModel.DatapointType == Model.Enums.ModbusDatapointType.Boolean; }
+            get { return ControlItemsModel.DatapointType == Model.Enums.ModbusDatapointType.Coils; }
         }
         public bool BoolValue
         {

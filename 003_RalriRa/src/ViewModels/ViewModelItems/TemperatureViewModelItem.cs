@@ -23,7 +23,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public TemperatureViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index)
+        public TemperatureViewModelItem(Model.ControlItems.ControlItemModel controlItem, int index = -1)
             : base(controlItem, index)
         {
             ContentView = new TemperatureItemView();

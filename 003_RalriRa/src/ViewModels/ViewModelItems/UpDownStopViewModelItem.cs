@@ -103,7 +103,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
         }
 
-        public UpDownStopViewModelItem(ControlItemModel controlItem, int index) : base(controlItem, index)
+        public UpDownStopViewModelItem(ControlItemModel controlItem, int index = -1) : base(controlItem, index)
         {
             ContentView = new UpDownStopControlItemView();
 
