@@ -54,6 +54,8 @@ namespace Android.Content
 
     public class Intent
     {
+        public const string ActionView = "android.intent.action.VIEW";
+
         public Intent(string action)
         {
             Action = action;

@@ -230,10 +230,9 @@ namespace Android.Widget
     }
 
     /// <summary>
-    /// Rows are laid out on the main thread after an adapter is set: GetView is asked for every
-    /// position in order, and the view of a row is handed back as convertView to the row VisibleRows
-    /// further down, as when the list is scrolled to its end. The views of the last VisibleRows rows
-    /// stay as children.
+    /// Rows are laid out on the main thread after an adapter is set or the list is scrolled
+    /// (SetSelection): the VisibleRows rows from FirstVisiblePosition on are asked from the adapter,
+    /// and the views of rows that left the screen are handed back as convertView.
     /// </summary>
     public class ListView : AdapterView
     {
@@ -250,12 +249,10 @@ namespace Android.Widget
             get => _adapter;
             set
             {
+                // Views of another adapter are not reused.
+                RemoveAllViews();
                 _adapter = value;
-                if (!_layoutPending)
-                {
-                    _layoutPending = true;
-                    Post(new Java.Lang.Runnable(LayoutRows));
-                }
+                RequestLayout();
             }
         }
 
@@ -267,20 +264,35 @@ namespace Android.Widget
         // Header views are counted in the positions of ItemClick, and not drawn.
         public void AddHeaderView(View view) => HeaderViewsCount++;
 
-        public void SetSelection(int position) => FirstVisiblePosition = Math.Max(0, position);
+        public void SetSelection(int position)
+        {
+            FirstVisiblePosition = Math.Max(0, position);
+            RequestLayout();
+        }
+
+        private void RequestLayout()
+        {
+            if (!_layoutPending)
+            {
+                _layoutPending = true;
+                Post(new Java.Lang.Runnable(LayoutRows));
+            }
+        }
 
         private void LayoutRows()
         {
             _layoutPending = false;
+            var recycled = new Queue<View>(Enumerable.Range(0, ChildCount).Select(GetChildAt));
             RemoveAllViews();
-            var rows = new View[_adapter?.Count ?? 0];
-            for (var position = 0; position < rows.Length; position++)
+            var count = _adapter?.Count ?? 0;
+            FirstVisiblePosition = Math.Max(0, Math.Min(FirstVisiblePosition, count - VisibleRows));
+            for (var position = FirstVisiblePosition; position < Math.Min(count, FirstVisiblePosition + VisibleRows); position++)
             {
-                rows[position] = _adapter.GetView(position, position >= VisibleRows ? rows[position - VisibleRows] : null, this);
-            }
-            foreach (var row in rows.Skip(rows.Length - VisibleRows).Where(x => x != null))
-            {
-                AddView(row);
+                var row = _adapter.GetView(position, recycled.Count > 0 ? recycled.Dequeue() : null, this);
+                if (row != null)
+                {
+                    AddView(row);
+                }
             }
         }
     }

@@ -14,19 +14,22 @@ namespace Plugin.Permissions
         /// <summary>
         /// Unknown until the permission was asked for.
         /// </summary>
-        public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission)
+        public async Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission)
         {
+            // The phone answers later, through the activity.
+            await Task.Yield();
             lock (_statuses)
             {
-                return Task.FromResult(_statuses.TryGetValue(permission, out var status) ? status : PermissionStatus.Unknown);
+                return _statuses.TryGetValue(permission, out var status) ? status : PermissionStatus.Unknown;
             }
         }
 
         /// <summary>
         /// The user allows each asked permission; the answers are kept for later checks.
         /// </summary>
-        public Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
+        public async Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
         {
+            await Task.Yield();
             var result = new Dictionary<Permission, PermissionStatus>();
             lock (_statuses)
             {
@@ -37,7 +40,7 @@ namespace Plugin.Permissions
                 }
             }
 
-            return Task.FromResult(result);
+            return result;
         }
     }
 }

@@ -22,7 +22,6 @@ namespace CommonLib.Dialogs
         protected BaseDialogViewModel(PopupPage page, bool closeWhenBackgroundIsClicked)
         {
             _page = page;
-            _page.BindingContext = this;
             _page.CloseWhenBackgroundIsClicked = closeWhenBackgroundIsClicked;
             // The page closes itself on such a tap, so only the answer is left to give.
             _page.BackgroundClicked += (sender, args) =>
@@ -32,6 +31,8 @@ namespace CommonLib.Dialogs
             };
             OkCommand = new Command(() => Close(true));
             CancelCommand = new Command(() => Close(false));
+            // Bound last, so the page's bindings find the commands.
+            _page.BindingContext = this;
         }
 
         public async Task<bool> Show()

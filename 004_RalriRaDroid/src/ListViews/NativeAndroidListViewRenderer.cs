@@ -3,10 +3,13 @@ using System.Linq;
 using Android.Content;
 using Android.Widget;
 using RalriRa.CustomListView;
+using RalriRa.Droid.ListViews;
 using RalriRa.ViewModels.ViewModelItems;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using ListView = Xamarin.Forms.ListView;
+
+[assembly: ExportRenderer(typeof(NativeListView), typeof(NativeAndroidListViewRenderer))]
 
 namespace RalriRa.Droid.ListViews
 {
