@@ -218,6 +218,8 @@ namespace Services.Modules
             }
 
             await InitDpActivity(device);
+            // The items' activity is known now, so the shown list can be built again.
+            StateChanged?.Invoke(ModulesServiceStates.ModulesLoaded);
 
             // Support mode on a normal description polls only the chosen main and sub group. Every
             // other case polls the prepared request list.

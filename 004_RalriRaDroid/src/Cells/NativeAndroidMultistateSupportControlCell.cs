@@ -56,12 +56,10 @@ namespace RalriRa.Droid.Cells
                 // the view's thread.
                 Spinner.Post(new Java.Lang.Runnable(() =>
                 {
-                    // Detach the handler while moving the selection, so the model update does not
-                    // come back as a user pick and set SelectedItem again.
-                    Spinner.ItemSelected -= SpinnerItemSelected;
+                    // The model update comes back through the handler; the item takes a value that
+                    // came from the unit as such and writes nothing.
                     // IndexOf returns -1 when SelectedItem is null or not in EnumValues.
                     Spinner.SetSelection(myItem.EnumValues.IndexOf(myItem.SelectedItem));
-                    Spinner.ItemSelected += SpinnerItemSelected;
                 }));
                 ValueText.Post(new Java.Lang.Runnable(() =>
                 {
