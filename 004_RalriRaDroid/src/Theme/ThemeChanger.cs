@@ -6,24 +6,21 @@ using Xamarin.Forms;
 namespace RalriRa.Droid.Theme
 {
     /// <summary>
-    /// The colours come from ColorThemes, which calls SetColorTheme when the theme changes; the
-    /// accent is the theme's main colour.
+    /// The theme and its colours come from ColorThemes, which calls SetColorTheme once it has
+    /// changed the theme; the accent is the theme's main colour.
     /// </summary>
     public class ThemeChanger : IThemeChanger
     {
-        private string _name;
-
         public event EventHandler ChangeTheme;
 
         public void SetColorTheme(string name)
         {
-            _name = name;
             ChangeTheme?.Invoke(this, EventArgs.Empty);
         }
 
         public string GetColorTheme()
         {
-            return _name ?? ColorThemes.Current.GetTheme();
+            return ColorThemes.Current.GetTheme();
         }
 
         public Color GetPrimaryColor()
