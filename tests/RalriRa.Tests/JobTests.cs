@@ -187,14 +187,12 @@ namespace RalriRa.Tests
         [Fact]
         public void Job09_InfoHandsOnThePrivacyLinkAndShowsTheLogFile()
         {
-            using (var phone = new Phone { KeepGoing = true })
+            using (var phone = new Phone())
             {
-                var screen = phone.Run("menu", "tap Info", "wait InfoView", "tap Show log file", "tap Privacy statement");
+                var screen = phone.Run("menu", "tap Info", "wait InfoView", "tap Show log file", "tap Privacy statement", "wait InfoView");
 
                 Assert.Matches("StartActivity: android.intent.action.VIEW file://\\S+/logfile.txt text/plain", screen);
-                // The net10.0 build of Xamarin.Essentials has no platform to open the link with.
-                Assert.Matches("APP CRASHED: Xamarin.Essentials.NotImplementedInReferenceAssemblyException[^\\n]*\\s+at Xamarin.Essentials.Launcher.PlatformOpenAsync", screen);
-                Assert.Contains("at RalriRa.ViewModels.InfoViewModel.OpenPrivacyStatement()", screen);
+                Assert.Contains("StartActivity: android.intent.action.VIEW " + CommonLib.Helper.StringHelper.PrivacyPolicy + " ", screen);
             }
         }
 

@@ -33,11 +33,6 @@ namespace RalriRa.Tests
         public string DataDir { get; } = Directory.CreateTempSubdirectory("ralrira-phone").FullName;
 
         /// <summary>
-        /// The launcher goes on after a failed step or a crash of the app, which it reports.
-        /// </summary>
-        public bool KeepGoing { get; set; }
-
-        /// <summary>
         /// A room unit whose TCP side listens on a loopback address of its own at port 502 (the
         /// app's port) and whose RTU side is seen by the Bluetooth stand-in under its names.
         /// </summary>
@@ -65,7 +60,7 @@ namespace RalriRa.Tests
         /// </summary>
         public string Run(params string[] steps)
         {
-            var start = new ProcessStartInfo("dotnet", $"\"{LauncherPath()}\"" + (KeepGoing ? " --keep-going" : string.Empty))
+            var start = new ProcessStartInfo("dotnet", $"\"{LauncherPath()}\"")
             {
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
