@@ -192,16 +192,21 @@ namespace Android.Widget
         }
     }
 
+    /// <summary>
+    /// As on Android, a selection is told (ItemSelected) at the next layout on the main thread, not
+    /// within the call that made it, and only when it differs from the one last told of.
+    /// </summary>
     public class Spinner : AdapterView
     {
         private BaseAdapter _adapter;
+        private int _toldPosition = -1;
 
         public Spinner(Context context) : base(context)
         {
         }
 
         /// <summary>
-        /// A new adapter selects its first item, without ItemSelected.
+        /// A new adapter selects its first item, which the next layout tells of.
         /// </summary>
         public BaseAdapter Adapter
         {
@@ -210,22 +215,36 @@ namespace Android.Widget
             {
                 _adapter = value;
                 SelectedItemPosition = value?.Count > 0 ? 0 : -1;
+                _toldPosition = -1;
+                RequestLayout();
             }
         }
 
         public int SelectedItemPosition { get; private set; } = -1;
 
         /// <summary>
-        /// A pick, by code or by the user: raises ItemSelected when it selects another item.
+        /// A pick, by code or by the user.
         /// </summary>
         public void SetSelection(int position)
         {
-            if (position == SelectedItemPosition || position < 0 || position >= (_adapter?.Count ?? 0))
+            if (position < 0 || position >= (_adapter?.Count ?? 0))
             {
                 return;
             }
             SelectedItemPosition = position;
-            OnItemSelected(position, _adapter.GetItemId(position));
+            RequestLayout();
+        }
+
+        private void RequestLayout()
+        {
+            Post(new Java.Lang.Runnable(() =>
+            {
+                if (SelectedItemPosition >= 0 && SelectedItemPosition != _toldPosition)
+                {
+                    _toldPosition = SelectedItemPosition;
+                    OnItemSelected(SelectedItemPosition, _adapter.GetItemId(SelectedItemPosition));
+                }
+            }));
         }
     }
 

@@ -1,15 +1,27 @@
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
+using CommonLib.Helper;
+using Model.ControlItems;
+using Model.ControlItems.Files;
+using Moq;
+using RalriRa.Droid;
+using RalriRa.Droid.ListViews;
 using RalriRa.Droid.TcpIp;
 using RalriRa.Droid.Timers;
+using RalriRa.ViewModels.ViewModelItems;
 using RoomUnit;
+using Xamarin.Forms;
 using Xunit;
+using Link = RalriRa.Tests.ConnectionLinkFixture;
 
 namespace RalriRa.Tests
 {
     /// <summary>
-    /// Rules of the Android head's platform services that polling and the TCP/IP link rest on.
+    /// Rules of the Android head's platform services that polling and the TCP/IP link rest on, and of
+    /// the support list's cells.
     /// </summary>
+    [Collection("Connection link")]
     public class PlatformTests
     {
         [Fact]
@@ -35,6 +47,31 @@ namespace RalriRa.Tests
             var stopped = repeating.Counter;
             Thread.Sleep(200);
             Assert.Equal(stopped, repeating.Counter);
+        }
+
+        [Fact]
+        public async Task SupportMultistateCell_AValueFromTheUnitBeforeBinding_IsNotWrittenBack_TheNextPickIs()
+        {
+            var modes = new List<EnumNumberText> { new EnumNumberText(0, "Off", null), new EnumNumberText(1, "Standby", null), new EnumNumberText(2, "Comfort", null) };
+            var model = new ControlItemModel(new RegisterFileContent { Index = 104, DataType = "UINT16", Unit = "enum_mode" }, 3,
+                new List<KeyValuePair<string, List<EnumNumberText>>> { new KeyValuePair<string, List<EnumNumberText>>("enum_mode", modes) }, new Dictionary<int, string>());
+            Link.Modules.Setup(x => x.GetControlItemModelsFromReference(It.IsAny<string>())).Returns(new List<ControlItemModel>());
+            var item = new SupportMultistateViewModelItem(model);
+            // A value from the unit before the item's cell is bound.
+            model.PresentValue = 2;
+            var list = new Android.Widget.ListView(new Android.App.Activity());
+
+            // As the renderer joins them: its list gets the adapter, which binds a cell to each row it lays out.
+            await Device.InvokeOnMainThreadAsync(() => list.Adapter = new NativeAndroidListViewAdapter(new Android.App.Activity(), new ControlViewModelItemBase[] { item }));
+            for (var wait = 0; wait < 250 && list.ChildCount == 0; wait++)
+                Thread.Sleep(20);
+            var spinner = list.GetChildAt(0).FindViewById<Android.Widget.Spinner>(Resource.Id.spinner_single_selection);
+            // The user's pick, once the row is on screen; the main thread tells of it after the pick.
+            await Device.InvokeOnMainThreadAsync(() => spinner.SetSelection(1));
+            await Device.InvokeOnMainThreadAsync(() => { });
+
+            Link.Modules.Verify(x => x.Write(model, 1, 1, null), Times.Once);
+            Link.Modules.Verify(x => x.Write(model, 2, It.IsAny<int>(), It.IsAny<List<string>>()), Times.Never);
         }
 
         [Fact]

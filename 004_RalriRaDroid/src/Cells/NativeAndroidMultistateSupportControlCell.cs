@@ -56,10 +56,12 @@ namespace RalriRa.Droid.Cells
                 // the view's thread.
                 Spinner.Post(new Java.Lang.Runnable(() =>
                 {
-                    // The model update comes back through the handler; the item takes a value that
-                    // came from the unit as such and writes nothing.
+                    // Detach the handler while moving the selection, so the model update does not
+                    // come back as a user pick and set SelectedItem again.
+                    Spinner.ItemSelected -= SpinnerItemSelected;
                     // IndexOf returns -1 when SelectedItem is null or not in EnumValues.
                     Spinner.SetSelection(myItem.EnumValues.IndexOf(myItem.SelectedItem));
+                    Spinner.ItemSelected += SpinnerItemSelected;
                 }));
                 ValueText.Post(new Java.Lang.Runnable(() =>
                 {
