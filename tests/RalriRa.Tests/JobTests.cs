@@ -17,7 +17,7 @@ namespace RalriRa.Tests
         private static string[] AddAndOpen(string address, params string[] then) => new[]
         {
             "menu", "toggle TCP/IP mode", "tap w_Plus", "enter IP = " + address, "tap OK", $"wait \"{address}\"", "tap " + address,
-            "wait Setpoint 20", "sleep 1000"
+            "wait Setpoint 20", "wait \"21.5 °C\" 20"
         }.Concat(then).ToArray();
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace RalriRa.Tests
                 var log = Record(phone.AddUnit("Room 2", "roomunit", 1234, Phone.RoomUnitValues));
                 var screen = phone.Run("tap w_Suchen", "wait \"Room 2\"", "tap Room 2", "wait \"Wrong PIN\" 20", "wait WelcomeView",
                     "answer Change PIN", "hold Room 2", "wait ChangePinDialog", "enter #1 = 1234", "tap OK", "sleep 500", "tap Room 2",
-                    "wait \"Room temperature\" 20", "sleep 1500", "show");
+                    "wait \"Room temperature\" 20", "wait \"21.5 °C\" 20", "show");
 
                 Assert.Contains(log, x => x.EndsWith("PIN accepted"));
                 Assert.Matches("=== ControlView \"Room 2\" ===\\s+Grid\\s+Setpoint shift\\s+21.0 °C", screen);
@@ -167,11 +167,11 @@ namespace RalriRa.Tests
                 phone.Run(AddAndOpen(address));
                 var screen = phone.Run(SupportMode.Concat(new[]
                 {
-                    "tap " + address, "wait \"Base setpoint\" 20", "sleep 1000", "enter Base setpoint = 50", "pick Operating mode = Eco",
+                    "tap " + address, "wait \"Base setpoint\" 20", "wait \"[5]\" 20", "enter Base setpoint = 50", "pick Operating mode = Eco",
                     "tap Alarms > 5", "wait BitFieldDialog", "toggle Frost", "tap OK",
-                    "menu", "tap Parameters", "tap Valve", "wait \"Valve type\"", "sleep 1000", "pick Valve type = Motor", "wait w_Ok", "tap w_Ok",
-                    "menu", "tap Aktivit", "tap Functions", "wait \"Blind installed\"", "sleep 1000", "toggle Blind installed",
-                    "menu", "tap Unit", "tap Names", "wait roomunit", "sleep 500", "enter Device Name = Kitchen", "sleep 1500",
+                    "menu", "tap Parameters", "tap Valve", "wait \"Valve type\"", "wait \"120\" 20", "pick Valve type = Motor", "wait w_Ok", "tap w_Ok",
+                    "menu", "tap Aktivit", "tap Functions", "wait \"Blind installed\"", "wait {on} 20", "toggle Blind installed",
+                    "menu", "tap Unit", "tap Names", "wait roomunit", "enter Device Name = Kitchen", "sleep 1500",
                     "menu", "toggle Support mode", "wait WelcomeView", "sleep 500", "menu"
                 }).ToArray());
 
@@ -219,8 +219,8 @@ namespace RalriRa.Tests
                 var unit = phone.AddUnit("Remote", "");
                 var address = Phone.AddressOf(unit);
                 phone.Run("menu", "toggle TCP/IP mode", "tap w_Plus", "enter IP = " + address, "tap OK", $"wait \"{address}\"", "tap " + address,
-                    "wait Swing 20", "sleep 1000", "tap Temperature > Up", "pick Fan = Medium", "sleep 1500");
-                var restart = phone.Run("wait Swing 20", "sleep 500", "show");
+                    "wait Swing 20", "wait \"22.0 °C\" 20", "tap Temperature > Up", "pick Fan = Medium", "sleep 1500");
+                var restart = phone.Run("wait Swing 20", "wait \"23.0 °C\" 20", "show");
 
                 // Mode "Cool" is 0, 23 °C, fan 2 and swing 0 in the low and high half of the third byte.
                 var bytes = Enumerable.Range(0, 3).Select(b => Enumerable.Range(0, 8).Sum(i => unit.Coils[9000 + 8 * b + i] ? 1 << i : 0));
@@ -254,7 +254,7 @@ namespace RalriRa.Tests
                 var address = Phone.AddressOf(unit);
                 var screen = phone.Run(AddAndOpen(address).Concat(SupportMode).Concat(new[]
                 {
-                    "tap " + address, "wait \"Base setpoint\" 20", "sleep 1000", "show", "enter Setpoint shift = 1.5", "sleep 1500",
+                    "tap " + address, "wait \"Base setpoint\" 20", "wait \"[5]\" 20", "show", "enter Setpoint shift = 1.5", "sleep 1500",
                     "menu", "tap Unit", "tap Names", "wait roomunit"
                 }).ToArray());
 
