@@ -305,7 +305,7 @@ namespace RalriRa.Launcher
                     var count = list.Adapter?.Count ?? 0;
                     var first = list.FirstVisiblePosition;
                     node.IsContainer = true;
-                    node.Line = "ListView" + (count == 0 ? " (empty)" : count > list.ChildCount ? $" (rows {first}..{count - 1} of {count} laid out)" : "");
+                    node.Line = "ListView" + (count == 0 ? " (empty)" : count > list.ChildCount ? $" (rows {first}..{first + list.ChildCount - 1} of {count} laid out)" : "");
                     for (var index = 0; index < list.ChildCount; index++)
                     {
                         var row = new Node { Widget = list.GetChildAt(index), List = list, Row = first + index, IsContainer = true, Absorbs = true, Acts = Acts.Tap };
