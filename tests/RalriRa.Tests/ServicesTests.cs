@@ -1,18 +1,23 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using CommonLib.Helper;
 using Localization.Helper;
 using Model.Enums;
 using Moq;
+using RalriRa.Droid.Timers;
 using Services.Base.Enums;
+using Services.Base.Interfaces;
 using Services.Connection;
 using Services.Devices;
+using Services.Modules;
 using Xamarin.Forms;
 using Xunit;
 using Device = Model.Helper.Device;
@@ -177,6 +182,46 @@ namespace RalriRa.Tests
                 }
             });
             return listener;
+        }
+
+        #endregion
+
+        #region ModulesService
+
+        [Fact]
+        public void Polling_StartedAgainBeforeTheFirstLoopRan_OnlyTheLastLoopSends()
+        {
+            DependencyService.Register<IAdvancedTimerHelper, AdvancedTimerHelper>();
+            var connected = true;
+            var device = Unit("\u0001Room\u0002unit", DeviceType.TcpIp);
+            device.TcpIpHelper = Mock.Of<ITcpIpHelper>();
+            Mock.Get(device.TcpIpHelper).SetupGet(x => x.IsConnected).Returns(() => connected);
+            var service = new ModulesService();
+            service.GetModules(device, "<ControlViewFileModel><ModbusTables><ModbusTable index=\"3\"><RegisterBlock start_index=\"100\" count=\"30\">" +
+                                       "<Register index=\"100\" text=\"10\" main_group=\"3\" sub_group=\"4\" /><Register index=\"120\" text=\"10\" main_group=\"3\" sub_group=\"4\" />" +
+                                       "</RegisterBlock></ModbusTable></ModbusTables></ControlViewFileModel>", "3=Room\n4=Climate\n10=Value\n12=Unit\n111=Names");
+            var clock = Stopwatch.StartNew();
+            var sent = new List<long>();
+            Link.Connection.Setup(x => x.Write(device, It.IsAny<byte[]>())).Callback(() =>
+            {
+                lock (sent)
+                    sent.Add(clock.ElapsedMilliseconds);
+            }).ReturnsAsync(true);
+            // Polling is started twice before either loop runs: a loop's task waits for this
+            // one-at-a-time scheduler, which is busy with the starts.
+            var scheduler = new ConcurrentExclusiveSchedulerPair().ExclusiveScheduler;
+
+            Task.Factory.StartNew(() =>
+            {
+                service.UpdateSupportViewItemsList("Climate", "Room", device);
+                service.UpdateSupportViewItemsList("Climate", "Room", device);
+            }, CancellationToken.None, TaskCreationOptions.None, scheduler).Wait();
+            for (var wait = 0; wait < 250 && sent.Count < 2; wait++)
+                Thread.Sleep(20);
+            connected = false;
+
+            // One loop sends its next request only when the first one has timed out (800 ms).
+            Assert.True(sent[1] - sent[0] >= 700, $"requests sent at {string.Join(", ", sent)} ms");
         }
 
         #endregion

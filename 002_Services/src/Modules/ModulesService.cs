@@ -230,12 +230,12 @@ namespace Services.Modules
             else
             {
                 _getCounter = 0;
-                ++_activeTaskCounter;
+                var taskCounter = ++_activeTaskCounter;
                 _cancelTaskToken = new CancellationTokenSource();
                 var ct = _cancelTaskToken.Token;
                 _activeTask = new Task(() =>
                 {
-                    Poll(device, _activeTaskCounter);
+                    Poll(device, taskCounter);
                 }, ct);
                 _connectionService.Reset();
                 _activeTask.Start();
@@ -1015,14 +1015,14 @@ namespace Services.Modules
                 return;
             }
 
-            ++_activeTaskCounter;
+            var taskCounter = ++_activeTaskCounter;
             PrepareAllPollingBytes(_completeModulesList.Where(x => x.MainGroup.Contains(mainGroupName) && x.SubGroup.Contains(subGroupName)).ToList());
             _getCounter = 0;
             _cancelTaskToken = new CancellationTokenSource();
             var ct = _cancelTaskToken.Token;
             _activeTask = new Task(() =>
             {
-                Poll(device, _activeTaskCounter);
+                Poll(device, taskCounter);
             }, ct);
             _connectionService.Reset();
             _activeTask.Start();
