@@ -65,6 +65,9 @@ namespace RalriRa.Tests
             await Device.InvokeOnMainThreadAsync(() => list.Adapter = new NativeAndroidListViewAdapter(new Android.App.Activity(), new ControlViewModelItemBase[] { item }));
             for (var wait = 0; wait < 250 && list.ChildCount == 0; wait++)
                 Thread.Sleep(20);
+            // Two main-thread rounds: the first runs the layout's notice of the unit's value, the second the cell's answer to it.
+            await Device.InvokeOnMainThreadAsync(() => { });
+            await Device.InvokeOnMainThreadAsync(() => { });
             var spinner = list.GetChildAt(0).FindViewById<Android.Widget.Spinner>(Resource.Id.spinner_single_selection);
             // The user's pick, once the row is on screen; the main thread tells of it after the pick.
             await Device.InvokeOnMainThreadAsync(() => spinner.SetSelection(1));
