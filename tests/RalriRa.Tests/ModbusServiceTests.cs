@@ -11,6 +11,7 @@ using Moq;
 using Ninject.Modules;
 using Services.BluetoothLE.Interfaces;
 using Services.Connection.Interfaces;
+using Services.Devices.Interfaces;
 using Services.Modbus;
 using Services.Modbus.Interfaces;
 using Services.Modules.Interfaces;
@@ -23,7 +24,7 @@ namespace RalriRa.Tests
 {
     /// <summary>
     /// Binds IConnectionService, once for the shared kernel, to a mock whose IsTcpIp the tests set,
-    /// the links and the services DeviceService calls to mocks, and IModbusService to ModbusService;
+    /// the links and the other services to mocks, and IModbusService to ModbusService;
     /// starts Forms with its Application.Properties in a fresh folder. Tests that use them join the
     /// "Connection link" collection, so they do not run in parallel.
     /// </summary>
@@ -34,6 +35,7 @@ namespace RalriRa.Tests
         public static readonly Mock<ITcpIpService> TcpIp = new Mock<ITcpIpService>();
         public static readonly Mock<IModulesService> Modules = new Mock<IModulesService>();
         public static readonly Mock<INavigationService> Navigation = new Mock<INavigationService>();
+        public static readonly Mock<IDeviceService> Devices = new Mock<IDeviceService>();
 
         static ConnectionLinkFixture()
         {
@@ -57,6 +59,7 @@ namespace RalriRa.Tests
                 Bind<ITcpIpService>().ToConstant(TcpIp.Object);
                 Bind<IModulesService>().ToConstant(Modules.Object);
                 Bind<INavigationService>().ToConstant(Navigation.Object);
+                Bind<IDeviceService>().ToConstant(Devices.Object);
                 Bind<IModbusService>().To<ModbusService>();
             }
         }

@@ -14,13 +14,20 @@ using Model.Enums;
 using Moq;
 using RalriRa.Droid.Timers;
 using Services.Base.Enums;
+using Plugin.BLE;
+using RalriRa.Droid.BLE;
+using RoomUnit;
 using Services.Base.Interfaces;
+using Services.BluetoothLE;
+using Services.BluetoothLE.Interfaces;
+using Services.Navigation;
 using Services.Connection;
 using Services.Devices;
 using Services.Modules;
 using Xamarin.Forms;
 using Xunit;
 using Device = Model.Helper.Device;
+using IFixIosBtDeviceName = Model.Helper.IFixIosBtDeviceName;
 using Link = RalriRa.Tests.ConnectionLinkFixture;
 
 // The phone's language while no test has registered its own.
@@ -40,6 +47,51 @@ namespace RalriRa.Tests
 
         private static Device Unit(string name, DeviceType type = DeviceType.Bluetooth, string pin = null, bool fallback = false) =>
             new Device(name, Guid.NewGuid().ToString(), type, "3;7", pin, null, fallback);
+
+        #region BluetoothService
+
+        [Fact]
+        public async Task Bluetooth_AConnectThatSucceedsOnANestedRetry_ReportsALostLinkOnce()
+        {
+            DependencyService.Register<IAdvancedTimerHelper, AdvancedTimerHelper>();
+            DependencyService.Register<IFixIosBtDeviceName, FixIosBtDeviceName>();
+            DependencyService.RegisterSingleton(Mock.Of<IBluetoothHelper>(x => x.IsLocationEnabled()));
+            using var unit = new RoomUnitServer(RoomUnitOptions.Parse(new[] { "--rtu", "127.0.0.1:0", "--name", "Hall" }));
+            unit.Start();
+            var inRange = $"Hall|roomunit@{unit.RtuEndpoint}";
+            Environment.SetEnvironmentVariable("RALRIRA_BLE_UNITS", inRange);
+            await CrossBluetoothLE.Current.Adapter.StartScanningForDevicesAsync();
+            var device = Unit("\u0001Hall\u0002roomunit", DeviceType.Bluetooth);
+            device.Identifier = CrossBluetoothLE.Current.Adapter.DiscoveredDevices.Single().Id.ToString();
+            var service = new BluetoothService { ConnectionLogFileText = new List<string>() };
+            var lost = new List<Thread>();
+            service.ConnectionServiceStateChanged += state =>
+            {
+                if (state == ConnectionServiceStates.ConnectionLost)
+                    lock (lost)
+                        lost.Add(Thread.CurrentThread);
+            };
+            service.AttachEvents();
+
+            // Out of range for the first two connects, in range on the second retry.
+            Environment.SetEnvironmentVariable("RALRIRA_BLE_UNITS", null);
+            var connect = service.ConnectToDevice(device);
+            for (var wait = 0; wait < 250 && service.ConnectionLogFileText.ToArray().Count(x => x?.StartsWith("Fehler in \"PrivateConnect\"") == true) < 2; wait++)
+                Thread.Sleep(20);
+            Environment.SetEnvironmentVariable("RALRIRA_BLE_UNITS", inRange);
+            Assert.True(await connect);
+            unit.Dispose();
+            for (var wait = 0; wait < 250 && lost.Count == 0; wait++)
+                Thread.Sleep(20);
+            // The loss is told on the link's own thread; it has told every handler once it ends.
+            lost.First().Join(5000);
+            service.DetachEvents();
+            Environment.SetEnvironmentVariable("RALRIRA_BLE_UNITS", null);
+
+            Assert.Single(lost);
+        }
+
+        #endregion
 
         #region ConnectionService
 
@@ -182,6 +234,32 @@ namespace RalriRa.Tests
                 }
             });
             return listener;
+        }
+
+        #endregion
+
+        #region NavigationService
+
+        [Fact]
+        public async Task Navigation_TheViewModelsOfEveryPageLeftAreDisposed()
+        {
+            var left = new[] { new CountedViewModel(), new CountedViewModel() };
+            var detail = new NavigationPage(new ContentPage { BindingContext = left[0] });
+            await detail.PushAsync(new ContentPage { BindingContext = left[1] });
+            var shown = new MasterDetailPage { Master = new ContentPage { Title = "Menu" }, Detail = detail };
+
+            new NavigationService(shown).NavigateTo(typeof(TabbedPage), null);
+            for (var wait = 0; wait < 250 && left.Sum(x => x.Disposed) < 2; wait++)
+                await Task.Delay(20);
+
+            Assert.Equal(new[] { 1, 1 }, left.Select(x => x.Disposed));
+        }
+
+        private class CountedViewModel : CommonLib.Base.ViewModels.ViewModelBase
+        {
+            public int Disposed { get; private set; }
+
+            public override void DisposeViewModel() => Disposed++;
         }
 
         #endregion

@@ -257,7 +257,8 @@ namespace Services.BluetoothLE
             }
 
             // Unsubscribed for the duration of the retry, so the forced disconnect is not reported
-            // as a lost connection. It is resubscribed afterwards even when the retry fails.
+            // as a lost connection. It is resubscribed afterwards even when the retry fails, and
+            // only once however deeply the retries nest.
             _adapter.DeviceConnectionLost -= OnConnectionLost;
             await StopControl(device);
 
@@ -273,6 +274,7 @@ namespace Services.BluetoothLE
 
             _retryCount++;
             var connected = await PrivateConnect(device);
+            _adapter.DeviceConnectionLost -= OnConnectionLost;
             _adapter.DeviceConnectionLost += OnConnectionLost;
             return connected;
         }
@@ -343,9 +345,9 @@ namespace Services.BluetoothLE
 
             _timerShort.Stop();
 
-            // Disconnects only when the device is Connected. Any other state is left to the
-            // adapter.
-            if (device?.BleDevice != null && device.BleDevice.State == DeviceState.Connected)
+            // Disconnects the device in any state but Disconnected, which also cancels a connect
+            // still in progress.
+            if (device?.BleDevice != null && device.BleDevice.State != DeviceState.Disconnected)
             {
                 AddToLogFile("StopControlDc");
                 await Disconnect(device);
@@ -486,7 +488,7 @@ namespace Services.BluetoothLE
             // The handler is removed before disconnecting so no notification arrives mid-teardown.
             DetachCharacteristicChanged(device?.BleDevice);
 
-            if (IsDeviceConnected(device))
+            if (device?.BleDevice != null && device.BleDevice.State != DeviceState.Disconnected)
             {
                 try
                 {

@@ -43,6 +43,7 @@ namespace Services.Modules
         private List<ControlItemModel> _userModulesList = new List<ControlItemModel>();
         private List<ControlItemModel> _activeDps;
         private List<KeyValuePair<byte[], List<ControlItemModel>>> _writeRequests = new List<KeyValuePair<byte[], List<ControlItemModel>>>();
+        private readonly object _writeRequestsLock = new object();
         private byte[] _currentRequest;
         private List<ControlItemModel> _currentItems = new List<ControlItemModel>();
         private bool _requestRunning;
@@ -243,8 +244,8 @@ namespace Services.Modules
         }
 
         /// <summary>
-        /// Null text or translations return false without touching the lists. A description that
-        /// fails to deserialize still returns true, with empty lists and a null FileModel.
+        /// Null text or translations, or a description that fails to deserialize, return false
+        /// without touching the lists.
         /// </summary>
         private bool DeserializeXml(Device device, string text, string translations)
         {
@@ -262,19 +263,19 @@ namespace Services.Modules
             }
             catch
             {
-                // ignored
+                return false;
             }
 
             var translationsDict = new Dictionary<int, string>();
 
-            // Each translation line is "number=text". Lines whose key parses to 0 or fails to
-            // parse are skipped, the first entry for a duplicate key wins, and a trailing carriage
-            // return is removed.
+            // Each translation line is "number=text", the text running to the end of the line.
+            // Lines without '=' or whose key parses to 0 or fails to parse are skipped, the first
+            // entry for a duplicate key wins, and a trailing carriage return is removed.
             foreach (var s in translations.Split('\n'))
             {
-                var keyvalue = s.Split('=');
+                var keyvalue = s.Split('=', 2);
                 int.TryParse(keyvalue[0], out var k);
-                if (k == 0)
+                if (k == 0 || keyvalue.Length < 2)
                 {
                     continue;
                 }
@@ -624,20 +625,23 @@ namespace Services.Modules
                 // Pending writes always take precedence over polling, and only one request is sent
                 // per loop turn. Poll requests rotate by moving the sent entry to the end of the
                 // list.
-                if (_writeRequests.Any())
+                lock (_writeRequestsLock)
                 {
-                    var request = _writeRequests.First();
-                    _writeRequests.Remove(request);
-                    _currentItems = request.Value;
-                    _currentRequest = request.Key;
-                }
-                else
-                {
-                    var request = requests.First();
-                    requests.Remove(request);
-                    requests.Add(request);
-                    _currentItems = request.Value;
-                    _currentRequest = request.Key;
+                    if (_writeRequests.Any())
+                    {
+                        var request = _writeRequests.First();
+                        _writeRequests.Remove(request);
+                        _currentItems = request.Value;
+                        _currentRequest = request.Key;
+                    }
+                    else
+                    {
+                        var request = requests.First();
+                        requests.Remove(request);
+                        requests.Add(request);
+                        _currentItems = request.Value;
+                        _currentRequest = request.Key;
+                    }
                 }
 
                 _writeRetries = 0;
@@ -883,7 +887,10 @@ namespace Services.Modules
             {
                 MpParameterChanged?.Invoke(this, true);
             }
-            _writeRequests.Add(new KeyValuePair<byte[], List<ControlItemModel>>(request, new List<ControlItemModel> { item }));
+            lock (_writeRequestsLock)
+            {
+                _writeRequests.Add(new KeyValuePair<byte[], List<ControlItemModel>>(request, new List<ControlItemModel> { item }));
+            }
         }
 
         #region App states
@@ -942,7 +949,10 @@ namespace Services.Modules
             }
             bytes[1] = BitConverter.GetBytes(_userModulesList[1].PresentValue)[0];
             bytes[2] = BitConverter.GetBytes(((_userModulesList[3].PresentValue << 4) & 0xF0) | (_userModulesList[2].PresentValue & 0x0F))[0];
-            _writeRequests.Add(new KeyValuePair<byte[], List<ControlItemModel>>(_modbusService.CreatePduForMultipleWrite(FunctionTypes.WriteMultipleCoils, 9000, 24, bytes.ToList(), typeof(CommonLib.Datatypes.Int8U)), _userModulesList.ToList()));
+            lock (_writeRequestsLock)
+            {
+                _writeRequests.Add(new KeyValuePair<byte[], List<ControlItemModel>>(_modbusService.CreatePduForMultipleWrite(FunctionTypes.WriteMultipleCoils, 9000, 24, bytes.ToList(), typeof(CommonLib.Datatypes.Int8U)), _userModulesList.ToList()));
+            }
             SettingsHelper.SetProperty(device.Identifier, bytes);
         }
 

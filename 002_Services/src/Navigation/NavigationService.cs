@@ -47,7 +47,10 @@ namespace Services.Navigation {
             // Lets the menu close before the page is swapped.
             await Task.Delay(300);
             var page = (Page)Activator.CreateInstance(targetType);
-            (oldNavigationPage?.CurrentPage.BindingContext as ViewModelBase)?.DisposeViewModel();
+            foreach (var oldPage in oldNavigationPage?.Navigation.NavigationStack ?? Array.Empty<Page>())
+            {
+                (oldPage.BindingContext as ViewModelBase)?.DisposeViewModel();
+            }
             var newNavigationPage = new NavigationPage(page);
             var newViewModel = newNavigationPage.CurrentPage.BindingContext as ViewModelBase;
             // The pushed NavigationPage is not assigned to Detail; the page is placed at the
