@@ -107,12 +107,16 @@ namespace RalriRa.Tests
         {
             using (var phone = new Phone())
             {
-                var unit = phone.AddUnit(presets: Phone.RoomUnitValues);
+                var unit = phone.AddUnit(presets: Phone.RoomUnitValues.Append("hr:120=40").ToArray());
+                var log = Record(unit);
                 phone.Run(AddAndOpen(Phone.AddressOf(unit), "tap Setpoint shift > Up", "tap Setpoint shift > Up", "slide Dimmer = 60",
                     "pick Operating mode = Eco", "toggle Light switch", "tap Blind > Down", "sleep 3500"));
 
                 Assert.Equal(new[] { 10, 60, 3, 100 }, new int[] { unit.HoldingRegisters[100], unit.HoldingRegisters[120], unit.HoldingRegisters[104], unit.HoldingRegisters[110] });
                 Assert.True(unit.Coils[10]);
+                // The unit's own values, and the polled echo of the user's, are not written back.
+                Assert.Single(log, x => x.EndsWith("write coil 10 = 1"));
+                Assert.DoesNotContain(log, x => x.EndsWith("write holding register 120 = 40") || x.EndsWith("write holding register 104 = 2"));
             }
         }
 

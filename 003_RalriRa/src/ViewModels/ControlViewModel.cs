@@ -103,11 +103,11 @@ namespace RalriRa.ViewModels
                 return;
             }
 
-            // A failed connect navigates away but does not return, so the list is still built and
-            // polling still starts for the active device.
+            // A failed connect navigates away; the list is not built and polling does not start.
             if (!await _deviceService.Connect())
             {
                 _navigationService.NavigateTo(typeof(WelcomeView));
+                return;
             }
 
             InitListViewItems();

@@ -147,15 +147,16 @@ namespace RalriRa.ViewModels
             }
 
             var connectResult = await _deviceService.Connect();
-            // On a failed connect the code still goes on to build the view and start polling.
+            // A failed connect navigates away without building the view or starting to poll.
             if (!connectResult)
             {
                 _navigationService.NavigateTo(typeof(WelcomeView));
+                return;
             }
 
             PrepareView(setSelectedGroup);
-            // Throws if PrepareView found no subgroup, because SelectedSubGroup is null then.
-            _modulesService.StartPolling(_deviceService.ActiveDevice, SelectedSubGroup.Name, SelectedSubGroup.ParentViewModel.Name);
+            // When PrepareView found no subgroup, polling starts without group names.
+            _modulesService.StartPolling(_deviceService.ActiveDevice, SelectedSubGroup?.Name, SelectedSubGroup?.ParentViewModel.Name);
         }
 
         private void AttachEvents()

@@ -26,6 +26,13 @@ namespace RalriRa.ViewModels.ViewModelItems
             get { return Value == 1; }
             set
             {
+                // The value already shown, a device update or the view's echo of it, is not
+                // written back.
+                if (value == BoolValue)
+                {
+                    return;
+                }
+
                 // Setting doesn't change Value; the display follows only when the model reports
                 // the new PresentValue.
                 ModulesService.Write(ControlItemsModel, value ? 1 : 0, 1);
@@ -85,7 +92,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
                 Value = ControlItemsModel.PresentValue;
 
-                // This setter writes the received value back to the device through ModulesService.
+                // Equal to the value just taken, so the setter writes nothing back.
                 BoolValue = ControlItemsModel.PresentValue == 1;
                 NotifyPropertyChanged(() => StringValue);
                 NotifyPropertyChanged(() => ImageSource);

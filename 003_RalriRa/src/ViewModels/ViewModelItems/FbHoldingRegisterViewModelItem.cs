@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Model.ControlItems;
@@ -139,7 +140,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		private void InitWriting()
 		{
 			// Each click adds one pending write; only the last of a burst reaches zero and writes.
-			_taskCounter++;
+			Interlocked.Increment(ref _taskCounter);
 			var writeTask = new Task(WriteAfterDelayTask);
 			writeTask.Start();
 		}
@@ -151,9 +152,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		{
 			// Debounce: three clicks 200 ms apart send one write 500 ms after the last click.
 			await Task.Delay(500);
-			_taskCounter--;
-
-			if (_taskCounter != 0)
+			if (Interlocked.Decrement(ref _taskCounter) != 0)
 			{
 				return;
 			}

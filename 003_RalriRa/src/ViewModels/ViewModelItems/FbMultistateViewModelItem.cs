@@ -87,6 +87,8 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 
 				Value = ControlItemsModel.PresentValue;
+				// The selection follows, so picking the state shown before is a change again.
+				_selectedItem = SelectedItem;
 				NotifyPropertyChanged(() => StringValue);
 				NotifyPropertyChanged(() => ImageSource);
 				NotifyPropertyChanged(() => SelectedItem);

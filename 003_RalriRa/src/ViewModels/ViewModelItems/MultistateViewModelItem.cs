@@ -84,7 +84,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		private void TimerOnTimerElapsed(object sender, EventArgs eventArgs)
 		{
 			//device may have send new data update item in order not to overwrite anything
-			if (_selectedItem.Number != ControlItemsModel.PresentValue)
+			if (_selectedItem?.Number != ControlItemsModel.PresentValue)
 			{
 				_isChangedByCallback = true;
 				NotifyPropertyChanged(() => SelectedItem);
@@ -110,6 +110,9 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 
 				Value = ControlItemsModel.PresentValue;
+				// The selection follows, so the view's echo of it is not written back and picking
+				// the state shown before is a change again.
+				_selectedItem = SelectedItem;
 				NotifyPropertyChanged(() => StringValue);
 				NotifyPropertyChanged(() => ImageSource);
 				NotifyPropertyChanged(() => SelectedItem);

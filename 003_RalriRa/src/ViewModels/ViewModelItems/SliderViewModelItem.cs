@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Linq.Expressions;
+using System.Threading;
 using System.Threading.Tasks;
 using RalriRa.Icons;
 using RalriRa.Templates;
@@ -43,7 +44,9 @@ namespace RalriRa.ViewModels.ViewModelItems
                 if (StopUpdateValues)
                     return;
 
-                SliderValue = ControlItemsModel.PresentValue;
+                // Set past the SliderValue setter, which takes a value as the user's and writes it.
+                Value = ControlItemsModel.PresentValue;
+                _imageCount = Value == MinValue ? 0 : 1;
                 NotifyPropertyChanged(() => SliderValue);
                 NotifyPropertyChanged(() => StringValue);
                 NotifyPropertyChanged(() => ImageSource);
@@ -76,10 +79,10 @@ namespace RalriRa.ViewModels.ViewModelItems
             get { return Value; }
             set
             {
-                // A value of 1 is rejected by re-assigning the current value.
+                // A value of 1 is rejected: the view snaps back to the current value.
                 if (value == 1)
                 {
-                    SliderValue = Value;
+                    NotifyPropertyChanged("SliderValue");
                     return;
 
                 }
@@ -109,7 +112,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         private void InitWritingSliderValue()
         {
             // Each change adds one pending task; only the last one to finish writes.
-            _taskCounter++;
+            Interlocked.Increment(ref _taskCounter);
             var task = new Task(WriteAfterDelayTask);
             task.Start();
         }
@@ -120,8 +123,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
             // Example: three moves 100 ms apart leave the counter at 3; only the third task brings
             // it to 0 and writes the final Value.
-            _taskCounter--;
-            if (_taskCounter != 0)
+            if (Interlocked.Decrement(ref _taskCounter) != 0)
             {
                 return;
             }

@@ -18,8 +18,8 @@ namespace RalriRa.ViewModels.ViewModelItems
         public SupportHeaderViewModelItem(bool isVisible, Model.ControlItems.ControlItemModel controlItem)
             : base(controlItem, -1)
         {
-            // Name comes from the model, so the header must be built with a non-null model.
-            Name = controlItem.ObjectName;
+            // Name comes from the model; without one the header has no name.
+            Name = controlItem?.ObjectName;
             _expanded = true;
             IsVisible = isVisible;
         }

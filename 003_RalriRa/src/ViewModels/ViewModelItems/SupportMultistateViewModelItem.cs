@@ -56,7 +56,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 if (StopUpdateValues)
                     return;
                 // A value equal to the current selection needs no refresh.
-                if (ControlItemsModel.PresentValue == SelectedItem.Number)
+                if (ControlItemsModel.PresentValue == SelectedItem?.Number)
                     return;
                 _changedByCallback = true;
                 Value = ControlItemsModel.PresentValue;

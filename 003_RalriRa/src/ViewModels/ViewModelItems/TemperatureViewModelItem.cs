@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Linq.Expressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using RalriRa.Icons;
@@ -120,7 +121,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 // gives "21.5 °C".
                 if (RefereceControlItemModels.Count < 3)
                 {
-                    return (ControlItemsModel.PresentValue * ControlItemsModel.Scale).ToString() + " " +
+                    return (Value * ControlItemsModel.Scale).ToString() + " " +
                     ControlItemsModel.Unit;
                 }
                 else
@@ -184,7 +185,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         private void InitWriting()
         {
-            _taskCounter++;
+            Interlocked.Increment(ref _taskCounter);
             var task = new Task(WriteAfterDelayTask);
             task.Start();
         }
@@ -194,8 +195,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             await Task.Delay(500);
 
             // Only the last pending press writes, so quick presses send one final value.
-            _taskCounter--;
-            if (_taskCounter != 0)
+            if (Interlocked.Decrement(ref _taskCounter) != 0)
             {
                 return;
             }

@@ -18,6 +18,8 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         private bool _isDownAvailable = true;
         private bool _isUpAvailable = true;
+        // Counts the runs started by Up and Down; a run's timer ends once a newer run has begun.
+        private int _run;
 
         #endregion
 
@@ -169,8 +171,10 @@ namespace RalriRa.ViewModels.ViewModelItems
             }
 
             IsUpAvailable = false;
-            // The timer keeps firing for as long as ReduceValue returns true.
-            Device.StartTimer(new TimeSpan(0, 0, 1), ReduceValue);
+            // The timer keeps firing for as long as ReduceValue returns true and no newer run has
+            // begun.
+            var run = ++_run;
+            Device.StartTimer(new TimeSpan(0, 0, 1), () => run == _run && ReduceValue());
         }
         private void OnStopDownCommand(object obj)
         {
@@ -185,7 +189,8 @@ namespace RalriRa.ViewModels.ViewModelItems
             }
 
             IsDownAvailable = false;
-            Device.StartTimer(new TimeSpan(0, 0, 1), RaiseValue);
+            var run = ++_run;
+            Device.StartTimer(new TimeSpan(0, 0, 1), () => run == _run && RaiseValue());
         }
 
         private bool ReduceValue()
@@ -204,9 +209,8 @@ namespace RalriRa.ViewModels.ViewModelItems
                 return false;
             }
 
-            // There is no clamp, so a StepSize that does not divide the range can step once past
-            // the limit before the next tick stops.
-            Value -= StepSize;
+            // Clamped, so a StepSize that does not divide the range stops at the limit.
+            Value = Math.Max(Value - StepSize, MinValue);
             ModulesService.Write(ControlItemsModel, Value, 1);
             UpdatePercentStates(true);
 
@@ -226,7 +230,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 return false;
             }
 
-            Value += StepSize;
+            Value = Math.Min(Value + StepSize, MaxValue);
             ModulesService.Write(ControlItemsModel, Value, 1);
             UpdatePercentStates(true);
 
