@@ -104,6 +104,13 @@ namespace Android.Widget
         public abstract int Count { get; }
         public abstract long GetItemId(int position);
         public abstract View GetView(int position, View convertView, ViewGroup parent);
+
+        /// <summary>
+        /// A list hands a row only a view made for a row of the same type.
+        /// </summary>
+        public virtual int ViewTypeCount => 1;
+
+        public virtual int GetItemViewType(int position) => 0;
     }
 
     public abstract class BaseAdapter<T> : BaseAdapter
@@ -251,11 +258,14 @@ namespace Android.Widget
     /// <summary>
     /// Rows are laid out on the main thread after an adapter is set or the list is scrolled
     /// (SetSelection): the VisibleRows rows from FirstVisiblePosition on are asked from the adapter,
-    /// and the views of rows that left the screen are handed back as convertView.
+    /// and the views of rows laid out before are kept and handed back as convertView to rows of
+    /// their view type.
     /// </summary>
     public class ListView : AdapterView
     {
         public const int VisibleRows = 8;
+        private readonly List<KeyValuePair<int, View>> _scrap = new List<KeyValuePair<int, View>>();
+        private readonly Dictionary<View, int> _viewTypes = new Dictionary<View, int>();
         private BaseAdapter _adapter;
         private bool _layoutPending;
 
@@ -270,6 +280,8 @@ namespace Android.Widget
             {
                 // Views of another adapter are not reused.
                 RemoveAllViews();
+                _scrap.Clear();
+                _viewTypes.Clear();
                 _adapter = value;
                 RequestLayout();
             }
@@ -301,15 +313,19 @@ namespace Android.Widget
         private void LayoutRows()
         {
             _layoutPending = false;
-            var recycled = new Queue<View>(Enumerable.Range(0, ChildCount).Select(GetChildAt));
+            _scrap.AddRange(Enumerable.Range(0, ChildCount).Select(GetChildAt).Select(x => new KeyValuePair<int, View>(_viewTypes[x], x)));
             RemoveAllViews();
             var count = _adapter?.Count ?? 0;
             FirstVisiblePosition = Math.Max(0, Math.Min(FirstVisiblePosition, count - VisibleRows));
             for (var position = FirstVisiblePosition; position < Math.Min(count, FirstVisiblePosition + VisibleRows); position++)
             {
-                var row = _adapter.GetView(position, recycled.Count > 0 ? recycled.Dequeue() : null, this);
+                var type = _adapter.GetItemViewType(position);
+                var recycled = _scrap.FirstOrDefault(x => x.Key == type);
+                _scrap.Remove(recycled);
+                var row = _adapter.GetView(position, recycled.Value, this);
                 if (row != null)
                 {
+                    _viewTypes[row] = type;
                     AddView(row);
                 }
             }

@@ -259,7 +259,7 @@ namespace RalriRa.Tests
                 var screen = phone.Run(AddAndOpen(address).Concat(SupportMode).Concat(new[]
                 {
                     "tap " + address, "wait \"Base setpoint\" 20", "wait \"[5]\" 20", "show", "enter Setpoint shift = 1.5", "sleep 1500",
-                    "menu", "tap Unit", "tap Names", "wait roomunit"
+                    "tap Sensors", "tap Sensors", "wait \"rows 2..9\"", "menu", "tap Unit", "tap Names", "wait roomunit"
                 }).ToArray());
 
                 Assert.Contains("Setpoints", screen);
@@ -268,6 +268,8 @@ namespace RalriRa.Tests
                 Assert.Matches("Alarms\\s+#\\d+ \\[5\\]", screen);
                 Assert.Matches("Window\\s+\\{off\\} \\(disabled\\)", screen);
                 Assert.Matches("XML Name\\s+#\\d+ \"roomunit\"_", screen);
+                // A header collapsed and opened again is scrolled to.
+                Assert.Matches("> tap Sensors[^>]+ListView \\(rows 2\\.\\.9 of 10 laid out\\)\\s+#\\d+ row 2", screen);
                 Assert.Equal(15, unit.HoldingRegisters[100]);
             }
         }

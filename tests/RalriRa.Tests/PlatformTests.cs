@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using CommonLib.Helper;
 using Model.ControlItems;
 using Model.ControlItems.Files;
+using Model.Enums;
 using Moq;
 using RalriRa.Droid;
 using RalriRa.Droid.ListViews;
@@ -78,6 +79,42 @@ namespace RalriRa.Tests
         }
 
         [Fact]
+        public async Task SupportList_ScrolledToAndFroAgain_HandsEachRowAViewOfItsTypeAndMakesNoNewOne()
+        {
+            Link.Modules.Setup(x => x.GetControlItemModelsFromReference(It.IsAny<string>())).Returns(new List<ControlItemModel>());
+            var items = new List<ControlViewModelItemBase>();
+            for (var i = 0; i < 4; i++)
+            {
+                items.Add(new SupportHeaderViewModelItem(true, new ControlItemModel(-1, 0, null, null, null, "Header " + i)));
+                items.Add(new SupportToggleViewModelItem(new ControlItemModel(10 + i, ModbusDatapointType.Coils, null, null, null, "Switch " + i)));
+                items.Add(new SupportSpecialViewModelItem(new ControlItemModel(0, ModbusDatapointType.SpecialFunction) { SpecialFunctionValue = new List<string> { "Room " + i, "roomunit" } }));
+            }
+            var list = new Android.Widget.ListView(new Android.App.Activity());
+            var views = new HashSet<Android.Views.View>();
+            var made = new List<int>();
+
+            await Device.InvokeOnMainThreadAsync(() => list.Adapter = new NativeAndroidListViewAdapter(new Android.App.Activity(), items.ToArray()));
+            for (var round = 0; round < 3; round++)
+            {
+                foreach (var row in new[] { 1, 2, 3, 4, 3, 2, 1, 0 })
+                {
+                    await Device.InvokeOnMainThreadAsync(() => list.SetSelection(row));
+                    await Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        for (var child = 0; child < list.ChildCount; child++)
+                        {
+                            views.Add(list.GetChildAt(child));
+                            Assert.Equal(items[row + child] is SupportHeaderViewModelItem, list.GetChildAt(child).Id == Resource.Id.NativeAndroidHeaderSupportControlCell);
+                        }
+                    });
+                }
+                made.Add(views.Count);
+            }
+
+            Assert.Equal(made[0], made[2]);
+        }
+
+        [Fact]
         public void TcpIpHelper_ConnectsSendsAndHandsOnTheReply()
         {
             using (var unit = new RoomUnitServer(RoomUnitOptions.Parse(new[] { "--tcp", "127.0.0.1:0", "--set", "hr:7=515" })))
@@ -102,6 +139,26 @@ namespace RalriRa.Tests
                 Assert.Equal(new byte[] { 0, 9, 0, 0, 0, 5, 1, 3, 2, 0x02, 0x03 }, received);
                 Assert.False(helper.IsConnected);
             }
+        }
+
+        [Fact]
+        public void TcpIpHelper_TheUnitClosingTheLink_EndsIt()
+        {
+            var unit = new RoomUnitServer(RoomUnitOptions.Parse(new[] { "--tcp", "127.0.0.1:0" }));
+            unit.Start();
+            var helper = new TcpIpHelper();
+            var received = 0;
+            helper.DataReceived += args => Interlocked.Add(ref received, args.Data.Length);
+            helper.Run("127.0.0.1", unit.TcpEndpoint.Port);
+            helper.SendMessage(new byte[] { 0, 9, 0, 0, 0, 6, 1, 3, 0, 7, 0, 1 });
+            for (var wait = 0; wait < 100 && received < 11; wait++)
+                Thread.Sleep(20);
+
+            unit.Dispose();
+            for (var wait = 0; wait < 100 && helper.IsConnected; wait++)
+                Thread.Sleep(20);
+
+            Assert.False(helper.IsConnected);
         }
     }
 }

@@ -114,9 +114,10 @@ namespace RalriRa.Droid.BLE
             var cb = new GCb();
             // The GATT connection is closed right away, and the result below depends only on the
             // bond state.
+            // ConnectGatt gives null when no GATT connection can be made, e.g. with Bluetooth off.
             var gatt = device.ConnectGatt(_context, false, cb);
-            gatt.Disconnect();
-            gatt.Close();
+            gatt?.Disconnect();
+            gatt?.Close();
 
             return device.BondState == Bond.Bonded;
         }

@@ -64,6 +64,29 @@ namespace RalriRa.Droid.ListViews
         public override int Count => _items.Count;
 
         /// <summary>
+        /// One view type for each cell layout, so the list hands a row back only a view of its own
+        /// layout and no view is dropped with its cell.
+        /// </summary>
+        public override int ViewTypeCount => 6;
+
+        public override int GetItemViewType(int position)
+        {
+            switch (_items[position])
+            {
+                case SupportToggleViewModelItem _:
+                    return 0;
+                case SupportAnalogViewModelItem analog:
+                    return analog.IsBitfield ? 1 : 2;
+                case SupportMultistateViewModelItem _:
+                    return 3;
+                case SupportHeaderViewModelItem _:
+                    return 4;
+                default:
+                    return 5;
+            }
+        }
+
+        /// <summary>
         /// Returns a cell for the selected position
         /// </summary>
         /// <param name="position">selected position</param>
@@ -108,8 +131,8 @@ namespace RalriRa.Droid.ListViews
                 {
                     // Inflated without a parent, so the list view attaches it and sets its layout.
                     digitalSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidDigitalSupportControlCell, null);
-                    // The cache only grows: every inflation adds a wrapper, and wrappers are never
-                    // removed for the life of this adapter.
+                    // Every inflation adds a wrapper; as the list hands back only views of the row's
+                    // type, each view it keeps is inflated once.
                     _itemList.Add(new NativeAndroidDigitalSupportControlCell(digitalSupportControlCell, digitalSupportControlViewModelItem));
                     // Bound right after creation so a new row shows the item's current values.
                     _itemList.FirstOrDefault(x => x.ViewItem == digitalSupportControlCell)?.UpdateCell(digitalSupportControlViewModelItem);
@@ -212,7 +235,7 @@ namespace RalriRa.Droid.ListViews
                 View specialSupportControlCell;
 
                 //reuse if possible
-                if (convertView != null && convertView.Id == Resource.Id.NativeAndroidHeaderSupportControlCell)
+                if (convertView != null && convertView.Id == Resource.Id.NativeAndroidTextSupportControlCell)
                 {
                     specialSupportControlCell = convertView;
                     _itemList.FirstOrDefault(x => x.ViewItem == specialSupportControlCell)?.UpdateCell(specialSupportControlViewModelItem);

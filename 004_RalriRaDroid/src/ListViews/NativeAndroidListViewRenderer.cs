@@ -34,6 +34,7 @@ namespace RalriRa.Droid.ListViews
             if (e.OldElement != null)
             {
                 Control.ItemClick -= OnItemClick;
+                ((NativeListView)e.OldElement).ScrollToItemCalled -= ListView_ScrollToRequested;
             }
 
             if (e.NewElement != null)
@@ -54,13 +55,16 @@ namespace RalriRa.Droid.ListViews
 
         private void ListView_ScrollToRequested(object? sender, ControlViewModelItemBase controlViewModelItemBase)
         {
-            // The requested item is not used. The current first visible row is read here and
-            // re-applied on the UI thread, so the list stays where it is.
-            var pos = Control.FirstVisiblePosition;
+            // The list is moved to the requested item's row on the UI thread; an item not in the
+            // list leaves it where it is.
+            var pos = ((NativeListView)Element).Items.ToList().IndexOf(controlViewModelItemBase);
+            if (pos < 0)
+            {
+                pos = Control.FirstVisiblePosition;
+            }
             Device.BeginInvokeOnMainThread(() =>
             {
                 Control.SetSelection(pos);
-                Control.ScrollTo(0, pos);
             });
 
         }

@@ -70,15 +70,18 @@ namespace RalriRa.Droid.TcpIp
                 return _mRun;
             }
 
+            // A client of an earlier Run is closed, which also ends its receive loop.
+            _client?.Close();
             _client = new TcpClient();
             try
             {
-                // Blocks until connected. On failure _client is still set but unconnected, so
+                // Blocks until connected. On failure _client is closed but still set, so
                 // IsConnected stays false.
                 _client.Connect(ipAddress, serverPort);
             }
             catch (Exception)
             {
+                _client.Close();
                 _mRun = false;
                 return _mRun;
             }
@@ -99,6 +102,13 @@ namespace RalriRa.Droid.TcpIp
             while (_mRun && _client != null)
             {
                 var bytesLength = _client.Client.Receive(buff);
+                // Zero bytes: the server closed the connection, so this side closes too and the
+                // loop ends.
+                if (bytesLength == 0)
+                {
+                    StopClient();
+                }
+
                 // Copied because buff is reused on the next Receive. Example: 5 bytes read gives a
                 // 5-byte array.
                 var tmp = new byte[bytesLength];
