@@ -264,7 +264,7 @@ namespace Android.Widget
     public class ListView : AdapterView
     {
         public const int VisibleRows = 8;
-        private readonly List<KeyValuePair<int, View>> _scrap = new List<KeyValuePair<int, View>>();
+        private readonly List<View> _scrap = new List<View>();
         private readonly Dictionary<View, int> _viewTypes = new Dictionary<View, int>();
         private BaseAdapter _adapter;
         private bool _layoutPending;
@@ -313,16 +313,16 @@ namespace Android.Widget
         private void LayoutRows()
         {
             _layoutPending = false;
-            _scrap.AddRange(Enumerable.Range(0, ChildCount).Select(GetChildAt).Select(x => new KeyValuePair<int, View>(_viewTypes[x], x)));
+            _scrap.AddRange(Enumerable.Range(0, ChildCount).Select(GetChildAt));
             RemoveAllViews();
             var count = _adapter?.Count ?? 0;
             FirstVisiblePosition = Math.Max(0, Math.Min(FirstVisiblePosition, count - VisibleRows));
             for (var position = FirstVisiblePosition; position < Math.Min(count, FirstVisiblePosition + VisibleRows); position++)
             {
                 var type = _adapter.GetItemViewType(position);
-                var recycled = _scrap.FirstOrDefault(x => x.Key == type);
+                var recycled = _scrap.FirstOrDefault(x => _viewTypes[x] == type);
                 _scrap.Remove(recycled);
-                var row = _adapter.GetView(position, recycled.Value, this);
+                var row = _adapter.GetView(position, recycled, this);
                 if (row != null)
                 {
                     _viewTypes[row] = type;
