@@ -123,7 +123,12 @@ namespace Services.TcpIp
         public async Task StopControl(Device device)
         {
             await Task.Delay(1);
-            _tcpIpHelper.StopClient();
+            // A call for no device, such as the start's support-mode setting, closes no link.
+            if (device != null)
+            {
+                _tcpIpHelper.StopClient();
+            }
+
             ConnectionServiceStateChanged?.Invoke(ConnectionServiceStates.Disconnected);
         }
 
