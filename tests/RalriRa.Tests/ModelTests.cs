@@ -128,7 +128,7 @@ namespace RalriRa.Tests
             Assert.Equal(7, model.Version.Build);
             Assert.Equal(3, model.ModbusTables.ModbusTables[0].RegisterIndex);
             Assert.Equal((100, 10, "300", null, 0.0), (register.Index, register.Text, register.HighLimit, register.LowLimit, register.Scale));
-            Assert.Equal("r_3_101", model.Enums.Enums[0].EnumnItems[0].EnumItemRelation);
+            Assert.Equal("r_3_101", model.Enums.Enums[0].EnumItems[0].EnumItemRelation);
             Assert.Equal(5, model.Structure.MainGroups[0].SubGroups[0].Headlines[0].TranslationId);
             Assert.Empty(empty.ModbusTables.ModbusTables);
             Assert.Empty(empty.Structure.MainGroups);

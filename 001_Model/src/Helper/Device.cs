@@ -36,8 +36,7 @@ namespace Model.Helper
             if (_language != "de") _language = "en";
             // A missing or non-numeric PIN becomes int.MaxValue rather than throwing, e.g. null or
             // "12a" gives 2147483647.
-            var pin = int.TryParse(pinString, out var pinI) ? pinI : int.MaxValue;
-            Pin = pin;
+            Pin = int.TryParse(pinString, out var parsedPin) ? parsedPin : int.MaxValue;
         }
 
         public bool IsConnected

@@ -438,9 +438,7 @@ namespace Services.BluetoothLE
 
                 await _adapter.ConnectToDeviceAsync(device.BleDevice);
 
-                var connected = await InitDevice(device);
-
-                return connected;
+                return await InitDevice(device);
             }
             catch (Exception e)
             {
@@ -475,8 +473,8 @@ namespace Services.BluetoothLE
 
                 // Recursive retry through OnDeviceNotAbleToConnect, bounded by the retry count and
                 // the timer.
-                var connected = await OnDeviceNotAbleToConnect(device);
-                return connected;
+                return await OnDeviceNotAbleToConnect(device);
+
             }
         }
 

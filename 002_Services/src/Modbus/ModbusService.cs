@@ -85,9 +85,16 @@ namespace Services.Modbus
             }
             switch (adu20Bytes[1])
             {
-                case 1: case 2: case 3: case 4: case (byte)FunctionTypes.SpezialFunction:
+                case (byte)FunctionTypes.ReadCoils:
+                case (byte)FunctionTypes.ReadDiscreteInputs:
+                case (byte)FunctionTypes.ReadHoldingRegisters:
+                case (byte)FunctionTypes.ReadInputRegisters:
+                case (byte)FunctionTypes.SpezialFunction:
                     return adu20Bytes.Length < 3 ? 0 : 5 + adu20Bytes[2];
-                case 5: case 6: case 15: case 16:
+                case (byte)FunctionTypes.WriteSingleCoil:
+                case (byte)FunctionTypes.WriteSingleRegister:
+                case (byte)FunctionTypes.WriteMultipleCoils:
+                case (byte)FunctionTypes.WriteMultipleRegisters:
                     return 8;
                 default:
                     return (adu20Bytes[1] & 0x80) != 0 ? 5 : adu20Bytes.Length;
@@ -168,10 +175,11 @@ namespace Services.Modbus
                 case FunctionTypes.ReadInputRegisters:
                     return CreatePduForRead(modbusDatapointType, functionType, address, 1);
                 case FunctionTypes.WriteSingleCoil:
-                    return new byte[] { 5, (byte)(address >> 8), (byte)address, (byte)(value != 0 ? 0xFF : 0), 0 };
+                    return new byte[] { (byte)FunctionTypes.WriteSingleCoil, (byte)(address >> 8), (byte)address, (byte)(value != 0 ? 0xFF : 0), 0 };
                 case FunctionTypes.WriteSingleRegister:
                     // Negative values of short items go as two's complement.
-                    return new[] { (byte)6, (byte)(address >> 8), (byte)address, (byte)(value >> 8), (byte)value };
+                    return new[] { (byte)FunctionTypes.WriteSingleRegister, (byte)(address >> 8)
+, (byte)address, (byte)(value >> 8), (byte)value };
                 case FunctionTypes.WriteMultipleCoils:
                     var count = dataType == typeof(Int4U) ? 4 : 8;
                     return CreatePduForMultipleWrite(functionType, address, count, new List<byte> { (byte)(value & (1 << count) - 1) }, dataType);
@@ -235,13 +243,13 @@ namespace Services.Modbus
         /// dropped. True once the request is answered: by a read reply (values set into the
         /// matching items), a write echo, an exception or a name reply.
         /// </summary>
-        public bool UpdateModules(List<ControlItemModel> items, byte[] responsePdu, byte[] requestPdu)
+        public bool UpdateModules(List<ControlItemModel> items, byte[] receivedBytes, byte[] requestPdu)
         {
             var isTcpIp = NinjectHelper.Get<IConnectionService>()?.IsTcpIp == true;
             byte[] pdu;
             lock (_received)
             {
-                _received.AddRange(responsePdu);
+                _received.AddRange(receivedBytes);
                 while (true)
                 {
                     var received = _received.ToArray();

@@ -233,11 +233,10 @@ namespace Services.Modules
                 _getCounter = 0;
                 var taskCounter = ++_activeTaskCounter;
                 _cancelTaskToken = new CancellationTokenSource();
-                var ct = _cancelTaskToken.Token;
                 _activeTask = new Task(() =>
                 {
                     Poll(device, taskCounter);
-                }, ct);
+                }, _cancelTaskToken.Token);
                 _connectionService.Reset();
                 _activeTask.Start();
             }
@@ -287,7 +286,7 @@ namespace Services.Modules
             }
             device.Translations = translationsDict;
             device.FileModel = filemodel;
-            InitEnumListList(filemodel, translationsDict);
+            InitEnumList(filemodel, translationsDict);
             InitModulesList(filemodel, translationsDict, device);
 
             // On the fallback description, remote settings are restored from storage, except while
@@ -504,12 +503,12 @@ namespace Services.Modules
             try
             {
                 
-                var dpActiviyDps = device.ActivityDatapoints;
+                var activityDatapoints = device.ActivityDatapoints;
 
                 // Items with a nonzero IsActiveDp are switched on or off by the coil value of that
                 // activity datapoint; a value of 1 means active.
                 var items = _completeModulesList.Where(x => x.IsActiveDp != 0).OrderBy(x => x.IsActiveDp).ToList();
-                if (dpActiviyDps == null)
+                if (activityDatapoints == null)
                 {
                     await ReadDpActivity(device);
                     foreach (var item in items)
@@ -531,7 +530,7 @@ namespace Services.Modules
                     // The stored format is "dp=value|dp=value|". Removing the last element drops
                     // the empty string left by the trailing separator. A repeated dp makes Add
                     // throw, which is reported as FailedLoading.
-                    var values = dpActiviyDps.Split('|').ToList();
+                    var values = activityDatapoints.Split('|').ToList();
                     if (!values.Any())
                     {
                         return;
@@ -573,7 +572,7 @@ namespace Services.Modules
             _activeDps = _completeModulesList.Where(x => x.MainGroup.Contains("Aktivität")).ToList();
         }
 
-        private void InitEnumListList(ControlViewFileModel fileModel, Dictionary<int, string> translations)
+        private void InitEnumList(ControlViewFileModel fileModel, Dictionary<int, string> translations)
         {
             if (fileModel == null)
             {
@@ -586,7 +585,7 @@ namespace Services.Modules
                 // ToList() because Where & Select didn't finish evaluation
                 _enums.Add(new KeyValuePair<string, List<EnumNumberText>>(
                            e.EnumName, 
-                           e.EnumnItems.Where(x => x.EnumItemName != 0)
+                           e.EnumItems.Where(x => x.EnumItemName != 0)
                                        .Select(x => new EnumNumberText(x.EnumItemIndex, 
                                                                        translations.ContainsKey(x.EnumItemName) ? translations[x.EnumItemName] : "noTranslation",
                                                                        x.EnumItemRelation)).ToList()));
@@ -785,8 +784,7 @@ namespace Services.Modules
             {
                 if (!string.IsNullOrEmpty(item.Reference))
                 {
-                    var normalReferencedDps = GetControlItemModelsFromReference(item.Reference);
-                    foreach (var referenced in normalReferencedDps)
+                    foreach (var referenced in GetControlItemModelsFromReference(item.Reference))
                     {
                         if (!_userModulesList.Contains(referenced))
                         {
@@ -797,8 +795,7 @@ namespace Services.Modules
 
                 if (item.StepSize?.Contains("r_") == true)
                 {
-                    var stepSizeRefs = GetControlItemModelsFromReference(item.StepSize);
-                    foreach (var referenced in stepSizeRefs)
+                    foreach (var referenced in GetControlItemModelsFromReference(item.StepSize))
                     {
                         if (!_userModulesList.Contains(referenced))
                         {
@@ -809,8 +806,7 @@ namespace Services.Modules
 
                 if (item.MaxValue?.Contains("r_") == true)
                 {
-                    var maxRefs = GetControlItemModelsFromReference(item.MaxValue);
-                    foreach (var referenced in maxRefs)
+                    foreach (var referenced in GetControlItemModelsFromReference(item.MaxValue))
                     {
                         if (!_userModulesList.Contains(referenced))
                         {
@@ -821,8 +817,7 @@ namespace Services.Modules
 
                 if (item.MinValue?.Contains("r_") == true)
                 {
-                    var minRefs = GetControlItemModelsFromReference(item.MinValue);
-                    foreach (var referenced in minRefs)
+                    foreach (var referenced in GetControlItemModelsFromReference(item.MinValue))
                     {
                         if (!_userModulesList.Contains(referenced))
                         {
@@ -841,8 +836,7 @@ namespace Services.Modules
 
         private byte[] PreparePollingBytes(int datapointNumber, ModbusDatapointType datapointType, int count)
         {
-            var functionType = (FunctionTypes) datapointType;
-            return _modbusService.CreatePduForRead(datapointType, functionType, datapointNumber, count);
+            return _modbusService.CreatePduForRead(datapointType, (FunctionTypes) datapointType, datapointNumber, count);
         }
 
         public void Write(ControlItemModel item, int newValue, int count, List<string> specialFunctionValue = null)
@@ -1029,16 +1023,15 @@ namespace Services.Modules
             PrepareAllPollingBytes(_completeModulesList.Where(x => x.MainGroup.Contains(mainGroupName) && x.SubGroup.Contains(subGroupName)).ToList());
             _getCounter = 0;
             _cancelTaskToken = new CancellationTokenSource();
-            var ct = _cancelTaskToken.Token;
             _activeTask = new Task(() =>
             {
                 Poll(device, taskCounter);
-            }, ct);
+            }, _cancelTaskToken.Token);
             _connectionService.Reset();
             _activeTask.Start();
         }
 
-        public void InvokeGroupsChangedEvent(string headerName)
+        public void InvokeHeaderClicked(string headerName)
         {
             HeaderClicked?.Invoke(this, headerName);
         }

@@ -71,7 +71,7 @@ namespace Services.Navigation {
         {
             // The menu's view model maps the enum to a page type; when no mapping exists, nothing
             // happens.
-            var targetType = (_masterDetailPage.Master.BindingContext as INavigationViewModelBase)?.GetViewModelTypeByEnumValue(navigationType);
+            var targetType = (_masterDetailPage.Master.BindingContext as INavigationViewModelBase)?.GetViewTypeByEnumValue(navigationType);
             if(targetType != null)
                 NavigateTo(targetType, args);
         }

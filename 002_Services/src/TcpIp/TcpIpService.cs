@@ -26,7 +26,7 @@ namespace Services.TcpIp
         /// <summary>
         /// True only while an active device with a name is set in the device service.
         /// </summary>
-        public bool IsDeviceIdKnown => DeviceName != null;
+        public bool IsDeviceNameKnown => DeviceName != null;
 
         public bool IsConnectionOn => _tcpIpHelper.IsConnectionOn;
 

@@ -318,15 +318,15 @@ namespace RalriRa.ViewModels
         private bool DetailViewModelIsControlViewModel()
         {
             var masterPageModel = _navigationService.MasterPageViewModel;
-            var navigationPageControlViewModelType =
-                masterPageModel?.GetViewModelTypeByEnumValue(NavigationTypes.Control);
-            var navigationPageSupportControlViewModelType =
-                masterPageModel?.GetViewModelTypeByEnumValue(NavigationTypes.SupportControl);
-            if (_navigationService.ActiveDetailPage.GetType() == navigationPageControlViewModelType ||
-                _navigationService.ActiveDetailPage.GetType() == navigationPageSupportControlViewModelType)
+            var controlViewType =
+                masterPageModel?.GetViewTypeByEnumValue(NavigationTypes.Control);
+            var supportControlViewType =
+                masterPageModel?.GetViewTypeByEnumValue(NavigationTypes.SupportControl);
+            if (_navigationService.ActiveDetailPage.GetType() == controlViewType ||
+                _navigationService.ActiveDetailPage.GetType() == supportControlViewType)
             {
-                if (_navigationService.RequestedType == navigationPageControlViewModelType ||
-                    _navigationService.RequestedType == navigationPageSupportControlViewModelType)
+                if (_navigationService.RequestedType == controlViewType ||
+                    _navigationService.RequestedType == supportControlViewType)
                 {
                     return true;
                 }
@@ -349,15 +349,15 @@ namespace RalriRa.ViewModels
         private void NavigateToWelcomeViewFromControlOnly()
         {
             var masterPageModel = _navigationService.MasterPageViewModel;
-            var navigationPageControlViewModelType =
-                masterPageModel?.GetViewModelTypeByEnumValue(NavigationTypes.Control);
-            var navigationPageSupportControlViewModelType =
-                masterPageModel?.GetViewModelTypeByEnumValue(NavigationTypes.SupportControl);
-            if (_navigationService.ActiveDetailPage.GetType() == navigationPageControlViewModelType ||
-                _navigationService.ActiveDetailPage.GetType() == navigationPageSupportControlViewModelType)
+            var controlViewType =
+                masterPageModel?.GetViewTypeByEnumValue(NavigationTypes.Control);
+            var supportControlViewType =
+                masterPageModel?.GetViewTypeByEnumValue(NavigationTypes.SupportControl);
+            if (_navigationService.ActiveDetailPage.GetType() == controlViewType ||
+                _navigationService.ActiveDetailPage.GetType() == supportControlViewType)
             {
-                if (_navigationService.RequestedType == navigationPageControlViewModelType ||
-                    _navigationService.RequestedType == navigationPageSupportControlViewModelType)
+                if (_navigationService.RequestedType == controlViewType ||
+                    _navigationService.RequestedType == supportControlViewType)
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
@@ -476,11 +476,11 @@ namespace RalriRa.ViewModels
         }
 
         /// <summary>
-        /// Gets the view model enum value by type.
+        /// Gets the view type of a navigation enum value.
         /// </summary>
         /// <param name="type">The type.</param>
         /// <returns></returns>
-        public Type GetViewModelTypeByEnumValue(NavigationTypes type)
+        public Type GetViewTypeByEnumValue(NavigationTypes type)
         {
             switch (type)
             {

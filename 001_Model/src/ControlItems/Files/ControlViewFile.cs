@@ -65,11 +65,11 @@ namespace Model.ControlItems.Files
         public string EnumName { set; get; }
 
         [XmlElement("EnumItem")]
-        public List<EnumItemFileContent> EnumnItems { set; get; }
+        public List<EnumItemFileContent> EnumItems { set; get; }
 
         public EnumFileContent()
         {
-            EnumnItems = new List<EnumItemFileContent>();
+            EnumItems = new List<EnumItemFileContent>();
         }
     }
 

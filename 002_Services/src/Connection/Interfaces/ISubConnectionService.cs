@@ -41,5 +41,5 @@ namespace Services.Connection.Interfaces
         void EnableLocation();
     }
 
-    public delegate void SubConnectionServiceStateChangedHandler(Services.Base.Enums.ConnectionServiceStates bluetoothServiceState);
+    public delegate void SubConnectionServiceStateChangedHandler(Services.Base.Enums.ConnectionServiceStates connectionServiceState);
 }

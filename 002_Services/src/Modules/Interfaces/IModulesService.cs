@@ -152,10 +152,10 @@ namespace Services.Modules.Interfaces
         void UpdateSupportViewItemsList(string subGroupName, string mainGroupName, Device device);
 
         /// <summary>
-        /// Invokes the groups changed event.
+        /// Raises HeaderClicked for the clicked header.
         /// </summary>
         /// <param name="headerName">Name of the header.</param>
-        void InvokeGroupsChangedEvent(string headerName);
+        void InvokeHeaderClicked(string headerName);
 
         /// <summary>
         /// Gets the control item models from reference.

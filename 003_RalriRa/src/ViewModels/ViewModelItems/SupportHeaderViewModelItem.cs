@@ -38,7 +38,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 // even when the value is unchanged.
                 _expanded = value;
                 if (ModulesService != null)
-                    ModulesService.InvokeGroupsChangedEvent(Name);
+                    ModulesService.InvokeHeaderClicked(Name);
                 NotifyPropertyChanged("Expanded");
             }
         }

@@ -110,7 +110,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 ControlItemsModel.PresentValue = Value;
                 // Regroup only when some entry links to other items.
                 if (EnumValues.Any(x => !string.IsNullOrEmpty(x.Relation)))
-                    ModulesService.InvokeGroupsChangedEvent(Label);
+                    ModulesService.InvokeHeaderClicked(Label);
                 NotifyPropertyChanged("SelectedItem");
                 // A selection that came from the device is shown but not written back.
                 if (_changedByCallback)

@@ -13,6 +13,6 @@ namespace CommonLib.Base.ViewModels.Interfaces
         /// </summary>
         void UpdateView(object clickedItem = null);
 
-        Type GetViewModelTypeByEnumValue(NavigationTypes type);
+        Type GetViewTypeByEnumValue(NavigationTypes type);
     }
 }

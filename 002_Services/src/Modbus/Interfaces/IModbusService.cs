@@ -31,7 +31,7 @@ namespace Services.Modbus.Interfaces
         byte[] CreatePduForMultipleWrite(FunctionTypes functionType, int startAddress, int count,
             List<byte> values, System.Type dataType);
 
-        bool UpdateModules(List<ControlItemModel> items, byte[] responsePdu, byte[] requestPdu);
+        bool UpdateModules(List<ControlItemModel> items, byte[] receivedBytes, byte[] requestPdu);
         byte[] GetPduFromAdu(byte[] adu, bool isTcpIp);
         /// <summary>
         /// Works out the full frame length from a 20-byte prefix, so the caller knows how many
