@@ -263,12 +263,12 @@ namespace RalriRa.ViewModels
                 }
             }
 
-            foreach (var holdingRegisterModel in inputRegisters)
+            foreach (var inputRegisterModel in inputRegisters)
             {
-                switch (holdingRegisterModel.ControlType)
+                switch (inputRegisterModel.ControlType)
                 {
                     default:
-                        ListViewItems.Add(new InputRegisterViewModelItem(holdingRegisterModel));
+                        ListViewItems.Add(new InputRegisterViewModelItem(inputRegisterModel));
                         break;
                 }
             }
@@ -277,21 +277,21 @@ namespace RalriRa.ViewModels
                 .Where(x => x.DatapointType == ModbusDatapointType.Coils && x.IconName != null).ToList();
             var discreteInputs = _modulesService.ModulesList
                 .Where(x => x.DatapointType == ModbusDatapointType.DiscreteInputs && x.IconName != null).ToList();
-            foreach (var holdingRegisterModel in coils)
+            foreach (var coilModel in coils)
             {
                 // Coils and discrete inputs become items only when their control type is
                 // DigitalValue.
-                if (holdingRegisterModel.ControlType == ControlTypes.DigitalValue)
+                if (coilModel.ControlType == ControlTypes.DigitalValue)
                 {
-                    ListViewItems.Add(new DigitalValueViewModelItem(holdingRegisterModel));
+                    ListViewItems.Add(new DigitalValueViewModelItem(coilModel));
                 }
             }
 
-            foreach (var holdingRegisterModel in discreteInputs)
+            foreach (var discreteInputModel in discreteInputs)
             {
-                if (holdingRegisterModel.ControlType == ControlTypes.DigitalValue)
+                if (discreteInputModel.ControlType == ControlTypes.DigitalValue)
                 {
-                    ListViewItems.Add(new DigitalValueViewModelItem(holdingRegisterModel));
+                    ListViewItems.Add(new DigitalValueViewModelItem(discreteInputModel));
                 }
             }
 
@@ -306,8 +306,7 @@ namespace RalriRa.ViewModels
                     foreach (var item in ListViewItems)
                     {
                         // Each row gets a fixed height of 200 whatever control it shows.
-                        var viewModelItem = new TableViewItem {BindingContext = item, HeightRequest = 200};
-                        table.Children.Add(viewModelItem);
+                        table.Children.Add(new TableViewItem {BindingContext = item, HeightRequest = 200});
                     }
                 }
 

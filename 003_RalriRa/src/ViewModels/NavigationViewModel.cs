@@ -105,8 +105,8 @@ namespace RalriRa.ViewModels
             Title = Localization.Resources.Resources.HotelName;
             // Sleep and resume of the app arrive as MessagingCenter messages from App, not as
             // overrides.
-            MessagingCenter.Subscribe<App>(Application.Current, "OnSleep", OnSleep);
-            MessagingCenter.Subscribe<App>(Application.Current, "OnResume", OnResume);
+            MessagingCenter.Subscribe<App>(Application.Current, App.MessageOnSleep, OnSleep);
+            MessagingCenter.Subscribe<App>(Application.Current, App.MessageOnResume, OnResume);
             _navigationService = NinjectHelper.Get<INavigationService>();
             _modulesService = NinjectHelper.Get<IModulesService>();
             _connectionService = NinjectHelper.Get<IConnectionService>();
@@ -119,10 +119,10 @@ namespace RalriRa.ViewModels
             }
 
             AttachEvents();
-            var permissions = new GetPermissions(CrossPermissions.Current);
             // Permissions are requested before the connection is enabled or a device is opened,
             // because enabling may need them.
-            await permissions.RequestPermissionsIfNeeded();
+            await new GetPermissions(CrossPermissions.Current).RequestPermissionsIfNeeded();
+
             if (!_connectionService.IsConnectionOn)
             {
                 _connectionService.EnableConnection();

@@ -59,8 +59,8 @@ namespace RalriRa.ViewModels
 
                 // An unsorted first pass feeds the multistate items the full item list before the
                 // sorted pass that is actually returned.
-                var oldItems = GetItemsToShow(SelectedSubGroup, _listViewItems, false);
-                foreach (var x in oldItems.Where(x => x is SupportMultistateViewModelItem).ToList())
+                var unsortedItems = GetItemsToShow(SelectedSubGroup, _listViewItems, false);
+                foreach (var x in unsortedItems.Where(x => x is SupportMultistateViewModelItem).ToList())
                 {
                     (x as SupportMultistateViewModelItem)?.UpdateGroupsByEnums(_listViewItems);
                 }
@@ -69,8 +69,8 @@ namespace RalriRa.ViewModels
                     GetItemsToShow(SelectedSubGroup, _listViewItems, true);
                 // Two empty, hidden headers are appended after the real rows, so the last real row
                 // is followed by two blank entries.
-                listViewItemModels.Add(new SupportHeaderViewModelItem(false, new ControlItemModel(-1, 0, null, null, null, string.Empty, 0, 0)));
-                listViewItemModels.Add(new SupportHeaderViewModelItem(false, new ControlItemModel(-1, 0, null, null, null, string.Empty, 0, 0)));
+                listViewItemModels.Add(new SupportHeaderViewModelItem(false, new ControlItemModel(-1, ModbusDatapointType.None, null, null, null, string.Empty, 0, 0)));
+                listViewItemModels.Add(new SupportHeaderViewModelItem(false, new ControlItemModel(-1, ModbusDatapointType.None, null, null, null, string.Empty, 0, 0)));
                 // The modules service is told which subgroup and main group are on screen on every
                 // read, not just when the selection changes.
                 _modulesService.UpdateSupportViewItemsList(_selectedSubGroup.Name, _selectedSubGroup.ParentViewModel.Name, _deviceService.ActiveDevice);
@@ -146,9 +146,8 @@ namespace RalriRa.ViewModels
                 return;
             }
 
-            var connectResult = await _deviceService.Connect();
             // A failed connect navigates away without building the view or starting to poll.
-            if (!connectResult)
+            if (!await _deviceService.Connect())
             {
                 _navigationService.NavigateTo(typeof(WelcomeView));
                 return;
@@ -418,13 +417,12 @@ namespace RalriRa.ViewModels
                             continue;
                         }
 
-                        var headlineViewModelItem = new SupportHeaderViewModelItem(true, new ControlItemModel(-1, 0, null, null, null, translations[headline.TranslationId], 0, 0));
-                        subGroupVm.Headlines.Add(headlineViewModelItem);
+                        subGroupVm.Headlines.Add(new SupportHeaderViewModelItem(true, new ControlItemModel(-1, ModbusDatapointType.None, null, null, null, translations[headline.TranslationId], 0, 0)));
                     }
                     // Each subgroup ends with an empty-named header that is visible only when real
                     // headlines exist; GetItemsToShow uses it to collect items matching no
                     // headline.
-                    subGroupVm.Headlines.Add(new SupportHeaderViewModelItem(subGroup.Headlines.Any(), new ControlItemModel(-1, 0, null, null, null, string.Empty, 0, 0)));
+                    subGroupVm.Headlines.Add(new SupportHeaderViewModelItem(subGroup.Headlines.Any(), new ControlItemModel(-1, ModbusDatapointType.None, null, null, null, string.Empty, 0, 0)));
                 }
 
                 functionGroups.Add(mainGroupVm);
@@ -438,8 +436,8 @@ namespace RalriRa.ViewModels
             // module has that number.
             DeviceNeedsRestart = false;
 
-            var panelType = _modulesService.CompleteModulesList.FirstOrDefault(x => x.DatapointNumber == 1004);
-            _modulesService.Write(panelType, 1, 1);
+            var updateParametersItem = _modulesService.CompleteModulesList.FirstOrDefault(x => x.DatapointNumber == 1004);
+            _modulesService.Write(updateParametersItem, 1, 1);
         }
 
         private List<ControlViewModelItemBase> GetItemsToShow(INavigationViewModelItem subGroup,
@@ -457,25 +455,25 @@ namespace RalriRa.ViewModels
                 }
                 // Items are bucketed by substring match on the headline name; the empty-name
                 // header matches every item, then gets the unmatched ones appended as well.
-                var header = controlViewModelItemBases.Where(x => x.ControlItemsModel.Headline.Contains(headline.Name)).ToList();
+                var headlineItems = controlViewModelItemBases.Where(x => x.ControlItemsModel.Headline.Contains(headline.Name)).ToList();
                 if (sort)
                 {
-                    header = header.OrderBy(x => x.ControlItemsModel.SupportOrder).ToList();
+                    headlineItems = headlineItems.OrderBy(x => x.ControlItemsModel.SupportOrder).ToList();
                 }
                 if (headline.Name.Equals(string.Empty))
                 {
-                    header.AddRange(controlViewModelItemBases.Where(x => subGroup.Headlines.All(y => !x.ControlItemsModel.Headline.Contains((y as SupportHeaderViewModelItem)?.Name))));
+                    headlineItems.AddRange(controlViewModelItemBases.Where(x => subGroup.Headlines.All(y => !x.ControlItemsModel.Headline.Contains((y as SupportHeaderViewModelItem)?.Name))));
                 }
                 
                 // A header is shown only when it is visible and has items, but its items are added
                 // whenever it is expanded, even if the header itself is hidden.
-                if (headline.IsVisible && header.Any())
+                if (headline.IsVisible && headlineItems.Any())
                 {
                     result.Add(headline);
                 }
                 if (headline.Expanded)
                 {
-                    result.AddRange(header);
+                    result.AddRange(headlineItems);
                 }
             }
 

@@ -92,7 +92,7 @@ namespace RalriRa.ViewModels
 
             // Chosen once here; UpdateProperties rebuilds it, because a later mode switch would
             // otherwise keep the old action.
-            NewDeviceCommand = _connectionService.IsTcpIp ? new Command(CheckIn) : new Command(Search);
+            NewDeviceCommand = _connectionService.IsTcpIp ? new Command(AddTcpIpDevice) : new Command(Search);
 
             Title = Resources.ChangeRoom;
             IsActivityRunning = false;
@@ -148,7 +148,7 @@ namespace RalriRa.ViewModels
             NotifyPropertyChanged(() => Devices);
         }
 
-        private async void CheckIn()
+        private async void AddTcpIpDevice()
         {
             var addDeviceViewModel = new AddTcpIpDeviceDialogViewModel(new AddTcpIpDeviceDialog(), false);
 
@@ -313,7 +313,7 @@ namespace RalriRa.ViewModels
             NotifyPropertyChanged(() => IsTcpIpInactive);
             NotifyPropertyChanged(() => RowSpan);
 
-            NewDeviceCommand = _connectionService.IsTcpIp ? new Command(CheckIn) : new Command(Search);
+            NewDeviceCommand = _connectionService.IsTcpIp ? new Command(AddTcpIpDevice) : new Command(Search);
             NotifyPropertyChanged(() => NewDeviceCommand);
 
             NotifyPropertyChanged(() => ImageSource);

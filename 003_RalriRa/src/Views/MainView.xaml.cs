@@ -12,10 +12,10 @@ namespace RalriRa.Views
 	{
 		public MainView()
 		{
-			ConstructorArgument masterDetailPageArgument = new ConstructorArgument("masterDetailPage", this);
 			// Only the resolution's side effects matter here, since the returned service is not
 			// kept.
-			NinjectHelper.GetWithArgs<INavigationService>(masterDetailPageArgument);
+			NinjectHelper.GetWithArgs<INavigationService>(new ConstructorArgument("masterDetailPage", this));
+
 			InitializeComponent();
 		}
 		protected override bool OnBackButtonPressed()

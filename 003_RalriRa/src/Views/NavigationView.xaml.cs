@@ -14,7 +14,7 @@ namespace RalriRa.Views
 
             // Clearing SelectedItem after a tap removes the highlight and lets the same row be
             // tapped again.
-            ListView1.ItemTapped += (sender, e) =>
+            NavigationListView.ItemTapped += (sender, e) =>
             {
                 if (e.Item == null)
                 {
@@ -36,7 +36,7 @@ namespace RalriRa.Views
             // ScrollTo touches the list, so it runs on the UI thread.
             Device.BeginInvokeOnMainThread(() =>
             {
-                ListView1.ScrollTo(navigationViewModelItem, ScrollToPosition.Start, animated: false);
+                NavigationListView.ScrollTo(navigationViewModelItem, ScrollToPosition.Start, animated: false);
             });
         }
     }

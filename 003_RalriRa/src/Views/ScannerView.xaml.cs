@@ -16,8 +16,8 @@ namespace RalriRa.Views
             // Subscriptions are keyed to this page instance; they stay registered until the
             // finalizer below unsubscribes, so the page is not released while a message could
             // still reach it.
-            MessagingCenter.Subscribe<App>(this, "OnSleep", DisableScanner);
-            MessagingCenter.Subscribe<App>(this, "OnResume", EnableScanner);
+            MessagingCenter.Subscribe<App>(this, App.MessageOnSleep, DisableScanner);
+            MessagingCenter.Subscribe<App>(this, App.MessageOnResume, EnableScanner);
         }
 
         protected override void OnAppearing()
@@ -36,7 +36,7 @@ namespace RalriRa.Views
             DisableScanner(null);
         }
 
-        public void GotoThirdPage(object sender, EventArgs e)
+        public void GoBack(object sender, EventArgs e)
         {
             Navigation.PopAsync();
         }
@@ -65,8 +65,8 @@ namespace RalriRa.Views
         ~ScannerView()
         {
             DisableScanner(this);
-            MessagingCenter.Unsubscribe<App>(this, "OnSleep");
-            MessagingCenter.Unsubscribe<App>(this, "OnResume");
+            MessagingCenter.Unsubscribe<App>(this, App.MessageOnSleep);
+            MessagingCenter.Unsubscribe<App>(this, App.MessageOnResume);
         }
 
     }

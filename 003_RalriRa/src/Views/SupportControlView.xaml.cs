@@ -31,8 +31,8 @@ namespace RalriRa.Views
         /// </summary>
         private void ViewModelOnScrollToItem(object sender, ControlViewModelItemBase controlViewModelItemBase)
         {
-            MyListView.SelectedItem = controlViewModelItemBase;
-            MyListView.ScrollToItem(controlViewModelItemBase);
+            SupportListView.SelectedItem = controlViewModelItemBase;
+            SupportListView.ScrollToItem(controlViewModelItemBase);
         }
     }
 }
