@@ -32,7 +32,7 @@ namespace RalriRa.Droid.Cells
 
         private void BitfieldButtonOnClick(object sender, EventArgs eventArgs)
         {
-            Item.CallBitfiledButtonClicked();
+            Item.CallBitfieldButtonClicked();
         }
 
         private void ItemOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)

@@ -22,7 +22,7 @@ namespace RalriRa.ViewModels.ViewModelItems
     /// </summary>
     public class BitfieldItemViewModel : ViewModelViewCellBase
     {
-        private readonly int _reference;
+        private readonly int _bitMask;
         private readonly ControlItemModel _itemModel;
 
         private bool _isActive;
@@ -58,13 +58,13 @@ namespace RalriRa.ViewModels.ViewModelItems
 
             // Mask for the bit, e.g. BitNumber 3 gives 8; a PresentValue of 12 makes it active.
             // Bits 31 and up don't fit in int.
-            _reference = (int)Math.Pow(2, BitNumber);
-            IsActive = (_itemModel.PresentValue & _reference) == _reference;
+            _bitMask = (int)Math.Pow(2, BitNumber);
+            IsActive = (_itemModel.PresentValue & _bitMask) == _bitMask;
         }
 
         public void UpdateValue()
         {
-            IsActive = (_itemModel.PresentValue & _reference) == _reference;
+            IsActive = (_itemModel.PresentValue & _bitMask) == _bitMask;
             NotifyPropertyChanged(() => ItemColor);
         }
     }

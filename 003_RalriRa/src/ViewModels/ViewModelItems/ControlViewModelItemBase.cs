@@ -9,7 +9,6 @@ using Plugin.BLE.Abstractions.Contracts;
 using CommonLib.Base.ViewModels;
 using CommonLib.Enums;
 using CommonLib.Helper.NinjectHelper;
-using CommonLib.NotifyPropertyChanged;
 using Services.Base.Interfaces;
 using Services.Devices.Interfaces;
 using RalriRa.Colors;
@@ -61,7 +60,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         public string Reference => ControlItemsModel.Reference;
 
-        public List<ControlItemModel> RefereceControlItemModels { get; set; }
+        public List<ControlItemModel> ReferenceControlItemModels { get; set; }
 
         /// <summary>
         /// Plain number text is used directly; otherwise read as an "r_type_number" reference to
@@ -175,15 +174,15 @@ namespace RalriRa.ViewModels.ViewModelItems
 
             Value = controlItem.PresentValue;
 
-            ((NotifyPropertyChangedBase)ControlItemsModel).PropertyChanged += ControlItemsModelOnPropertyChanged;
+            ControlItemsModel.PropertyChanged += ControlItemsModelOnPropertyChanged;
 
             // Rows also listen to points named by this one's Reference, so derived limits can be
             // refreshed in subclasses.
-            RefereceControlItemModels = ModulesService.GetControlItemModelsFromReference(ControlItemsModel.Reference);
+            ReferenceControlItemModels = ModulesService.GetControlItemModelsFromReference(ControlItemsModel.Reference);
 
-            foreach (var refereceControlItemModel in RefereceControlItemModels)
+            foreach (var referenceControlItemModel in ReferenceControlItemModels)
             {
-                ((NotifyPropertyChangedBase)refereceControlItemModel).PropertyChanged += ControlItemsModelOnPropertyChanged;
+                referenceControlItemModel.PropertyChanged += ControlItemsModelOnPropertyChanged;
             }
         }
         #endregion
@@ -221,19 +220,19 @@ namespace RalriRa.ViewModels.ViewModelItems
 
             if (ControlItemsModel != null)
             {
-                ((NotifyPropertyChangedBase)ControlItemsModel).PropertyChanged -= ControlItemsModelOnPropertyChanged;
+                ControlItemsModel.PropertyChanged -= ControlItemsModelOnPropertyChanged;
             }
 
-            if (RefereceControlItemModels == null)
+            if (ReferenceControlItemModels == null)
             {
                 return;
             }
 
-            foreach (var controlItemModel in RefereceControlItemModels)
+            foreach (var controlItemModel in ReferenceControlItemModels)
             {
                 if (controlItemModel != null)
                 {
-                    ((NotifyPropertyChangedBase)controlItemModel).PropertyChanged -= ControlItemsModelOnPropertyChanged;
+                    controlItemModel.PropertyChanged -= ControlItemsModelOnPropertyChanged;
                 }
             }
         }
@@ -242,7 +241,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         /// Only support analog rows open the bit-field dialog; editing in it is allowed only for
         /// holding registers.
         /// </summary>
-        public async void CallBitfiledButtonClicked()
+        public async void CallBitfieldButtonClicked()
         {
             if (!(this is SupportAnalogViewModelItem itemViewModel))
             {
@@ -256,10 +255,8 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         public virtual void CallItemClicked()
         {
-            var toastHelper = DependencyService.Get<IToastHelper>();
-
             // Shows the default value scaled like the present value; bit fields get no unit.
-            toastHelper.LongAlert(
+            DependencyService.Get<IToastHelper>().LongAlert(
                 ControlItemsModel.ObjectName + Environment.NewLine + Resources.DefaultValue + ": " +
                 (ControlItemsModel.DefaultValue * ControlItemsModel.Scale) +
                 (ControlItemsModel.IsBitfield ? string.Empty : " " + ControlItemsModel.Unit));

@@ -27,7 +27,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		public FileImageSource DownButtonImageSource => IconNames.GetSingleFileImageSource("Down", ControlItemsModel.Color);
 
 
-		public double UpOpactiy
+		public double UpOpacity
 		{
 			get
 			{
@@ -82,7 +82,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 				Value = ControlItemsModel.PresentValue;
 				NotifyPropertyChanged(() => StringValue);
-				NotifyPropertyChanged(() => UpOpactiy);
+				NotifyPropertyChanged(() => UpOpacity);
 				NotifyPropertyChanged(() => ImageSource);
 				NotifyPropertyChanged(() => DownOpacity);
 			}
@@ -108,7 +108,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 			ControlItemsModel.PresentValue = Value;
 			InitWriting();
 			NotifyPropertyChanged(() => Value);
-			NotifyPropertyChanged(() => UpOpactiy);
+			NotifyPropertyChanged(() => UpOpacity);
 			NotifyPropertyChanged(() => DownOpacity);
 			NotifyPropertyChanged(() => StringValue);
 		}
@@ -129,7 +129,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 			ControlItemsModel.PresentValue = Value;
 			InitWriting();
 			NotifyPropertyChanged(() => Value);
-			NotifyPropertyChanged(() => UpOpactiy);
+			NotifyPropertyChanged(() => UpOpacity);
 			NotifyPropertyChanged(() => DownOpacity);
 			NotifyPropertyChanged(() => StringValue);
 		}
@@ -141,8 +141,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		{
 			// Each click adds one pending write; only the last of a burst reaches zero and writes.
 			Interlocked.Increment(ref _taskCounter);
-			var writeTask = new Task(WriteAfterDelayTask);
-			writeTask.Start();
+			new Task(WriteAfterDelayTask).Start();
 		}
 
 		/// <summary>

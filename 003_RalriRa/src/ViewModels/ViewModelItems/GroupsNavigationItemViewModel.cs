@@ -104,7 +104,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 			_connectionService.ConnectionServiceStateChanged += OnConnectionServiceStateChanged;
 		}
 
-		private void OnConnectionServiceStateChanged(ConnectionServiceStates bluetoothServiceStates)
+		private void OnConnectionServiceStateChanged(ConnectionServiceStates connectionServiceState)
 		{
 			// IsEnabled is computed, so the binding must be told to re-read it on each connection
 			// change.
@@ -113,9 +113,9 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 		private async void SetActiveSubGroup()
 		{
-			var model = _navigationService.ActiveDetailPageViewModel as SupportControlViewModel;
+			var supportControlViewModel = _navigationService.ActiveDetailPageViewModel as SupportControlViewModel;
 			// Taps are ignored when another page is active.
-			if (model == null)
+			if (supportControlViewModel == null)
 			{
 				return;
 			}
@@ -123,7 +123,8 @@ namespace RalriRa.ViewModels.ViewModelItems
 			_navigationService.CloseNavBar();
 			// Lets the sidebar close before the page switches sub-group.
 			await Task.Delay(300);
-			model.SelectedSubGroup = this;
+			supportControlViewModel.SelectedSubGroup = this;
+
 		}
 
 		#region properties

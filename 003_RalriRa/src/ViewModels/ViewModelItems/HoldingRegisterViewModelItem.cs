@@ -27,7 +27,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		public FileImageSource DownButtonImageSource => IconNames.GetSingleFileImageSource("Down", ControlItemsModel.Color);
 	
 
-		public double UpOpactiy
+		public double UpOpacity
 		{
 			get
 			{
@@ -80,7 +80,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 				Value = ControlItemsModel.PresentValue;
 				NotifyPropertyChanged(() => StringValue);
-				NotifyPropertyChanged(() => UpOpactiy);
+				NotifyPropertyChanged(() => UpOpacity);
 				NotifyPropertyChanged(() => ImageSource);
 				NotifyPropertyChanged(() => DownOpacity);
 			}
@@ -104,7 +104,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 			InitWriting();
 			NotifyPropertyChanged(() => Value);
-			NotifyPropertyChanged(() => UpOpactiy);
+			NotifyPropertyChanged(() => UpOpacity);
 			NotifyPropertyChanged(() => DownOpacity);
 			NotifyPropertyChanged(() => StringValue);
 		}
@@ -124,7 +124,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 			InitWriting();
 			NotifyPropertyChanged(() => Value);
-			NotifyPropertyChanged(() => UpOpactiy);
+			NotifyPropertyChanged(() => UpOpacity);
 			NotifyPropertyChanged(() => DownOpacity);
 			NotifyPropertyChanged(() => StringValue);
 		}
@@ -136,8 +136,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 		{
 			// Each click adds one pending write; only the last of a burst reaches zero and writes.
 			Interlocked.Increment(ref _taskCounter);
-			var writeTask = new Task(WriteAfterDelayTask);
-			writeTask.Start();
+			new Task(WriteAfterDelayTask).Start();
 		}
 
 		/// <summary>

@@ -127,7 +127,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         /// <summary>
         /// Recomputes the entries whose text or enabled state depends on the connection.
         /// </summary>
-        private void OnConnectionServiceStateChanged(Services.Base.Enums.ConnectionServiceStates bluetoothServiceStates)
+        private void OnConnectionServiceStateChanged(Services.Base.Enums.ConnectionServiceStates connectionServiceState)
         {
             // Check-in/check-out text depends on the active device, which can change with the
             // connection.

@@ -19,7 +19,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         /// <summary>
         /// 0 selects the first icon, used when the value is at its minimum; 1 selects the second.
         /// </summary>
-        private int _imageCount;
+        private int _imageIndex;
         public SliderViewModelItem()
             : this(null, -1)
         {
@@ -32,7 +32,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             Index = index;
             ControlItemsModel.RestartUpdate += ControlItemOnRestartUpdate;
             // Icon index is decided from the starting value, the same rule as in the setter.
-            _imageCount = Value == MinValue ? 0 : 1;
+            _imageIndex = Value == MinValue ? 0 : 1;
         }
 
         protected override void ControlItemsModelOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
@@ -46,7 +46,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
                 // Set past the SliderValue setter, which takes a value as the user's and writes it.
                 Value = ControlItemsModel.PresentValue;
-                _imageCount = Value == MinValue ? 0 : 1;
+                _imageIndex = Value == MinValue ? 0 : 1;
                 NotifyPropertyChanged(() => SliderValue);
                 NotifyPropertyChanged(() => StringValue);
                 NotifyPropertyChanged(() => ImageSource);
@@ -64,7 +64,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             {
                 // Falls back to the single icon when no multi-icon set exists for this name and
                 // color.
-                return IconNames.GetMultipleFileImageSources(ControlItemsModel.IconName, ControlItemsModel.Color)?[_imageCount] ?? IconNames.GetSingleFileImageSource(ControlItemsModel.IconName, ControlItemsModel.Color);
+                return IconNames.GetMultipleFileImageSources(ControlItemsModel.IconName, ControlItemsModel.Color)?[_imageIndex] ?? IconNames.GetSingleFileImageSource(ControlItemsModel.IconName, ControlItemsModel.Color);
             }
         }
         public int SliderSteps
@@ -101,9 +101,9 @@ namespace RalriRa.ViewModels.ViewModelItems
 
 
                 NotifyPropertyChanged(() => StringValue);
-                if (_imageCount != (Value == MinValue ? 0 : 1))
+                if (_imageIndex != (Value == MinValue ? 0 : 1))
                 {
-                    _imageCount = Value == MinValue ? 0 : 1;
+                    _imageIndex = Value == MinValue ? 0 : 1;
                     NotifyPropertyChanged(() => ImageSource);
                 }
             }
@@ -113,8 +113,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         {
             // Each change adds one pending task; only the last one to finish writes.
             Interlocked.Increment(ref _taskCounter);
-            var task = new Task(WriteAfterDelayTask);
-            task.Start();
+            new Task(WriteAfterDelayTask).Start();
         }
 
         private async void WriteAfterDelayTask()

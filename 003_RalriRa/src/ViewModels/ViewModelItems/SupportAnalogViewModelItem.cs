@@ -60,24 +60,24 @@ namespace RalriRa.ViewModels.ViewModelItems
                 if (SupportValue == value)
                     return;
 
-                double tempDouble;
-                double.TryParse(value, out tempDouble);
+                double parsedValue;
+                double.TryParse(value, out parsedValue);
                 // A failed parse yields 0, so anything that is not literally "0" and parses to 0
                 // is rejected and the old text restored.
-                if (tempDouble == 0 && value != "0")
+                if (parsedValue == 0 && value != "0")
                 {
                     NotifyPropertyChanged("SupportValue");
                     return;
                 }
                 // Converts back to raw units; example: "21.5" with Scale 0.1 gives 215.
                 // Convert.ToInt32 rounds to nearest even.
-                int val = System.Convert.ToInt32((double)tempDouble / ControlItemsModel.Scale);
+                int rawValue = System.Convert.ToInt32(parsedValue / ControlItemsModel.Scale);
                 {
                     // Values outside MinValue..MaxValue are dropped silently; the notify below
                     // shows the old value again.
-                    if (val >= MinValue && val <= MaxValue)
+                    if (rawValue >= MinValue && rawValue <= MaxValue)
                     {
-                        Value = val;
+                        Value = rawValue;
                         ControlItemsModel.PresentValue = Value;
                         Write();
                     }

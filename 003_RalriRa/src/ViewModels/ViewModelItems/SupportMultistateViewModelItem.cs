@@ -141,8 +141,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                     // Reads _selectedItem, which can be null if the enum list is empty.
                     if (item.Relation == _selectedItem.Relation)
                     {
-                        var models = ModulesService.GetControlItemModelsFromReference(item.Relation);
-                        model = models?.FirstOrDefault();
+                        model = ModulesService.GetControlItemModelsFromReference(item.Relation)?.FirstOrDefault();
                         if (model != null)
                         {
                             model.MainGroup = ControlItemsModel.MainGroup;
@@ -152,8 +151,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                     }
                     else
                     {
-                        var models = ModulesService.GetControlItemModelsFromReference(item.Relation);
-                        model = models?.FirstOrDefault();
+                        model = ModulesService.GetControlItemModelsFromReference(item.Relation)?.FirstOrDefault();
                         if (model != null)
                         {
                             model.MainGroup = new List<string>();
@@ -163,9 +161,9 @@ namespace RalriRa.ViewModels.ViewModelItems
                     }
                     if (model?.HasEnumValue ?? false)
                     {
-                        var viewModel = items.FirstOrDefault(x => x.ControlItemsModel == model);
-                        var viewModelItem = viewModel as SupportMultistateViewModelItem;
+                        var viewModelItem = items.FirstOrDefault(x => x.ControlItemsModel == model) as SupportMultistateViewModelItem;
                         viewModelItem?.UpdateGroupsByEnums(items);
+
                     }
                 }
             }

@@ -33,7 +33,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             ControlItemsModel.RestartUpdate += ControlItemOnRestartUpdate;
             // Referenced models: index 0 is added to the shown value, index 1 is shown instead of
             // it, index 2 gates editing.
-            RefereceControlItemModels = ModulesService.GetControlItemModelsFromReference(ControlItemsModel.Reference);
+            ReferenceControlItemModels = ModulesService.GetControlItemModelsFromReference(ControlItemsModel.Reference);
         }
 
 
@@ -48,7 +48,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 Value = ControlItemsModel.PresentValue;
                 NotifyPropertyChanged(() => StringValue);
 
-                NotifyPropertyChanged(() => UpOpactiy);
+                NotifyPropertyChanged(() => UpOpacity);
                 NotifyPropertyChanged(() => ImageSource);
                 NotifyPropertyChanged(() => DownOpacity);
             }
@@ -83,7 +83,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             }
         }
 
-        public double UpOpactiy
+        public double UpOpacity
         {
             get
             {
@@ -93,7 +93,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 }
                 // With three or more references, editing is allowed only when the third reference
                 // reads 2; otherwise both buttons are dimmed.
-                if (RefereceControlItemModels.Count > 2 && RefereceControlItemModels[2].PresentValue != 2)
+                if (ReferenceControlItemModels.Count > 2 && ReferenceControlItemModels[2].PresentValue != 2)
                     return 0.25;
                 return 1;
             }
@@ -107,7 +107,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 {
                     return 0.25;
                 }
-                if (RefereceControlItemModels.Count > 2 && RefereceControlItemModels[2].PresentValue != 2)
+                if (ReferenceControlItemModels.Count > 2 && ReferenceControlItemModels[2].PresentValue != 2)
                     return 0.25;
                 return 1;
             }
@@ -119,23 +119,23 @@ namespace RalriRa.ViewModels.ViewModelItems
             {
                 // Fewer than three references: the plain scaled value, e.g. 215 with Scale 0.1
                 // gives "21.5 °C".
-                if (RefereceControlItemModels.Count < 3)
+                if (ReferenceControlItemModels.Count < 3)
                 {
                     return (Value * ControlItemsModel.Scale).ToString() + " " +
                     ControlItemsModel.Unit;
                 }
                 else
                 {
-                    if (RefereceControlItemModels[2].PresentValue == 2)
+                    if (ReferenceControlItemModels[2].PresentValue == 2)
                     {
                         // Base plus offset; example: base 200 at 0.1 plus Value 5 at 0.1 gives
                         // "20.5".
                         return
-                            $"{RefereceControlItemModels[0].PresentValue * RefereceControlItemModels[0].Scale + Value * ControlItemsModel.Scale:0.0}"
+                            $"{ReferenceControlItemModels[0].PresentValue * ReferenceControlItemModels[0].Scale + Value * ControlItemsModel.Scale:0.0}"
                             + " " + ControlItemsModel.Unit;
                     }
                     return
-                    $"{RefereceControlItemModels[1].PresentValue * RefereceControlItemModels[1].Scale:0.0}" + " " +
+                    $"{ReferenceControlItemModels[1].PresentValue * ReferenceControlItemModels[1].Scale:0.0}" + " " +
                     ControlItemsModel.Unit;
                 }
             }
@@ -145,7 +145,7 @@ namespace RalriRa.ViewModels.ViewModelItems
 
         private void OnRaiseValue(object obj)
         {
-            if (RefereceControlItemModels.Count >= 3 && RefereceControlItemModels[2].PresentValue != 2)
+            if (ReferenceControlItemModels.Count >= 3 && ReferenceControlItemModels[2].PresentValue != 2)
                 return;
             StopUpdateValues = true;
             // Clamps to MaxValue instead of overshooting by a partial step.
@@ -158,14 +158,14 @@ namespace RalriRa.ViewModels.ViewModelItems
             InitWriting();
             NotifyPropertyChanged(() => Value);
 
-            NotifyPropertyChanged(() => UpOpactiy);
+            NotifyPropertyChanged(() => UpOpacity);
             NotifyPropertyChanged(() => DownOpacity);
             NotifyPropertyChanged(() => StringValue);
         }
 
         private void OnReduceValue(object obj)
         {
-            if (RefereceControlItemModels.Count >= 3 && RefereceControlItemModels[2].PresentValue != 2)
+            if (ReferenceControlItemModels.Count >= 3 && ReferenceControlItemModels[2].PresentValue != 2)
                 return;
             StopUpdateValues = true;
 
@@ -178,7 +178,7 @@ namespace RalriRa.ViewModels.ViewModelItems
             InitWriting();
             NotifyPropertyChanged(() => Value);
 
-            NotifyPropertyChanged(() => UpOpactiy);
+            NotifyPropertyChanged(() => UpOpacity);
             NotifyPropertyChanged(() => DownOpacity);
             NotifyPropertyChanged(() => StringValue);
         }
@@ -186,8 +186,7 @@ namespace RalriRa.ViewModels.ViewModelItems
         private void InitWriting()
         {
             Interlocked.Increment(ref _taskCounter);
-            var task = new Task(WriteAfterDelayTask);
-            task.Start();
+            new Task(WriteAfterDelayTask).Start();
         }
 
         private async void WriteAfterDelayTask()

@@ -45,16 +45,16 @@ namespace RalriRa.ViewModels.ViewModelItems
                 }
 
                 // Integer division, so with StepSize 25 a Value of 60 shows frame 2.
-                var imageSourceValue = Value / StepSize;
+                var frameIndex = Value / StepSize;
 
-                return IconNames.GetMultipleFileImageSources(ControlItemsModel.IconName, ControlItemsModel.Color)[imageSourceValue];
+                return IconNames.GetMultipleFileImageSources(ControlItemsModel.IconName, ControlItemsModel.Color)[frameIndex];
             }
         }
 
         /// <summary>
         /// Up lowers the value, so it dims at the minimum and Down dims at the maximum.
         /// </summary>
-        public double UpOpactiy => Value <= MinValue ? 0.25 : 1;
+        public double UpOpacity => Value <= MinValue ? 0.25 : 1;
 
         public double DownOpacity => Value >= MaxValue ? 0.25 : 1;
 
@@ -151,7 +151,7 @@ namespace RalriRa.ViewModels.ViewModelItems
                 NotifyPropertyChanged(() => ImageSource);
             }
 
-            NotifyPropertyChanged(() => UpOpactiy);
+            NotifyPropertyChanged(() => UpOpacity);
             NotifyPropertyChanged(() => DownOpacity);
             NotifyPropertyChanged(() => StringValue);
         }
