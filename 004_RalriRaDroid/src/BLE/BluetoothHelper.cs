@@ -53,25 +53,25 @@ namespace RalriRa.Droid.BLE
             }
             else
             {
-                BluetoothDevice _native = device.NativeDevice as BluetoothDevice;
+                BluetoothDevice nativeDevice = device.NativeDevice as BluetoothDevice;
 
-                if (_native?.BondState != Bond.Bonded)
+                if (nativeDevice?.BondState != Bond.Bonded)
                 {
-                    _native?.CreateBond();
+                    nativeDevice?.CreateBond();
                 }
 
                 int counter = 0;
 
-                // Polls at most 300 times at 100 ms, so it waits up to 30 seconds. If _native is
+                // Polls at most 300 times at 100 ms, so it waits up to 30 seconds. If nativeDevice is
                 // null, BondState never equals Bonded, so the full wait runs and false is
                 // returned.
-                while (_native?.BondState != Bond.Bonded && counter < 300)
+                while (nativeDevice?.BondState != Bond.Bonded && counter < 300)
                 {
                     counter++;
                     await Task.Delay(100);
                 }
 
-                return _native?.BondState == Bond.Bonded;
+                return nativeDevice?.BondState == Bond.Bonded;
             }
         }
 
@@ -111,11 +111,10 @@ namespace RalriRa.Droid.BLE
 
             await Task.Delay(500);
 
-            var cb = new GCb();
             // The GATT connection is closed right away, and the result below depends only on the
             // bond state.
             // ConnectGatt gives null when no GATT connection can be made, e.g. with Bluetooth off.
-            var gatt = device.ConnectGatt(_context, false, cb);
+            var gatt = device.ConnectGatt(_context, false, new GattCallback());
             gatt?.Disconnect();
             gatt?.Close();
 
@@ -129,22 +128,22 @@ namespace RalriRa.Droid.BLE
                 // The default Guid format is 36 characters, and its last group of 12 hex digits
                 // starts at index 24. For example, 00000000-0000-0000-0000-a1b2c3d4e5f6 becomes
                 // A1:B2:C3:D4:E5:F6.
-                var val = identifier.ToString().Substring(24);
-                var result = SplitByLength(val, 2).ToList();
+                var lastGroup = identifier.ToString().Substring(24);
+                var pairs = SplitByLength(lastGroup, 2).ToList();
 
-                var updatedString = string.Empty;
+                var macAddress = string.Empty;
 
-                for (int i = 0; i < result.Count; i++)
+                for (int i = 0; i < pairs.Count; i++)
                 {
-                    updatedString += result[i];
+                    macAddress += pairs[i];
 
-                    if (i < result.Count - 1)
+                    if (i < pairs.Count - 1)
                     {
-                        updatedString += ":";
+                        macAddress += ":";
                     }
                 }
 
-                return updatedString.ToUpper();
+                return macAddress.ToUpper();
             }
             catch (Exception)
             {
@@ -176,9 +175,9 @@ namespace RalriRa.Droid.BLE
             }
         }
 
-        public class GCb : BluetoothGattCallback
+        public class GattCallback : BluetoothGattCallback
         {
-            public GCb()
+            public GattCallback()
             {
                 
             }
@@ -186,7 +185,7 @@ namespace RalriRa.Droid.BLE
 
         public bool IsLocationEnabled()
         {
-            Android.Locations.LocationManager lm = (Android.Locations.LocationManager)_context.GetSystemService(Context.LocationService);
+            Android.Locations.LocationManager locationManager = (Android.Locations.LocationManager)_context.GetSystemService(Context.LocationService);
 
             bool gps_enabled = false;
             bool network_enabled = false;
@@ -195,13 +194,13 @@ namespace RalriRa.Droid.BLE
             // report. A failed check counts as disabled.
             try
             {
-                gps_enabled = lm.IsProviderEnabled(Android.Locations.LocationManager.GpsProvider);
+                gps_enabled = locationManager.IsProviderEnabled(Android.Locations.LocationManager.GpsProvider);
             }
             catch { }
 
             try
             {
-                network_enabled = lm.IsProviderEnabled(Android.Locations.LocationManager.NetworkProvider);
+                network_enabled = locationManager.IsProviderEnabled(Android.Locations.LocationManager.NetworkProvider);
             }
             catch { }
 
@@ -210,8 +209,7 @@ namespace RalriRa.Droid.BLE
 
         public void EnableLocation()
         {
-            Intent myIntent = new Intent(global::Android.Provider.Settings.ActionLocationSourceSettings);
-            _context.StartActivity(myIntent);
+            _context.StartActivity(new Intent(global::Android.Provider.Settings.ActionLocationSourceSettings));
         }
     }
 }

@@ -43,12 +43,12 @@ namespace RalriRa.Droid.Cells
 
         private void ItemOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            if (!(sender is SupportAnalogViewModelItem myItem))
+            if (!(sender is SupportAnalogViewModelItem changedItem))
                 return;
             if (propertyChangedEventArgs.PropertyName == nameof(SupportAnalogViewModelItem.SupportValue))
             {
                 // Also raised for a rejected entry, so the field shows the model's value again.
-                ValueText.Post(new Java.Lang.Runnable(() => { ValueText.Text = myItem.SupportValue; }));
+                ValueText.Post(new Java.Lang.Runnable(() => { ValueText.Text = changedItem.SupportValue; }));
             }
         }
 

@@ -37,11 +37,11 @@ namespace RalriRa.Droid.Cells
 
         private void ItemOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            if (!(sender is SupportAnalogViewModelItem myItem))
+            if (!(sender is SupportAnalogViewModelItem changedItem))
                 return;
             if (propertyChangedEventArgs.PropertyName == nameof(SupportAnalogViewModelItem.SupportValue))
             {
-                BitfieldButton.Post(new Java.Lang.Runnable(() => { BitfieldButton.Text = myItem.SupportValue; }));
+                BitfieldButton.Post(new Java.Lang.Runnable(() => { BitfieldButton.Text = changedItem.SupportValue; }));
             }
         }
 

@@ -31,13 +31,13 @@ namespace RalriRa.Droid.Cells
 
         private void ItemOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            if (!(sender is SupportToggleViewModelItem myItem))
+            if (!(sender is SupportToggleViewModelItem changedItem))
                 return;
             if (propertyChangedEventArgs.PropertyName == nameof(SupportToggleViewModelItem.BoolValue))
             {
                 // Posted to the view's thread; the handler is detached so the model's value is not
                 // written back as a user change.
-                Switch.Post(new Java.Lang.Runnable(() => SetChecked(myItem.BoolValue)));
+                Switch.Post(new Java.Lang.Runnable(() => SetChecked(changedItem.BoolValue)));
             }
         }
 

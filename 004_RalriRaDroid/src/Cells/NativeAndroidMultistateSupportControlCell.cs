@@ -48,7 +48,7 @@ namespace RalriRa.Droid.Cells
 
         private void ItemOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            if (!(sender is SupportMultistateViewModelItem myItem))
+            if (!(sender is SupportMultistateViewModelItem changedItem))
                 return;
             if (propertyChangedEventArgs.PropertyName == nameof(SupportMultistateViewModelItem.SelectedItem))
             {
@@ -60,12 +60,12 @@ namespace RalriRa.Droid.Cells
                     // come back as a user pick and set SelectedItem again.
                     Spinner.ItemSelected -= SpinnerItemSelected;
                     // IndexOf returns -1 when SelectedItem is null or not in EnumValues.
-                    Spinner.SetSelection(myItem.EnumValues.IndexOf(myItem.SelectedItem));
+                    Spinner.SetSelection(changedItem.EnumValues.IndexOf(changedItem.SelectedItem));
                     Spinner.ItemSelected += SpinnerItemSelected;
                 }));
                 ValueText.Post(new Java.Lang.Runnable(() =>
                 {
-                    ValueText.Text = myItem.SelectedItem?.Text;
+                    ValueText.Text = changedItem.SelectedItem?.Text;
                 }));
             }
         }
@@ -83,11 +83,11 @@ namespace RalriRa.Droid.Cells
             Item = realItem;
             Item.PropertyChanged += ItemOnPropertyChanged;
             LabelText.Text = Item.Label;
-            var myAdapter = new ArrayAdapter<string>(ViewItem.Context,
+            var adapter = new ArrayAdapter<string>(ViewItem.Context,
                 Android.Resource.Layout.SimpleSelectableListItem,
                 Item.EnumValues.Select(x => x.Text).ToList());
-            myAdapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSelectableListItem);
-            Spinner.Adapter = myAdapter;
+            adapter.SetDropDownViewResource(Android.Resource.Layout.SimpleSelectableListItem);
+            Spinner.Adapter = adapter;
             // Editing on shows only the spinner; editing off shows only the read-only text, greyed
             // out.
             Spinner.Visibility = Item.Enabled ? ViewStates.Visible : ViewStates.Gone;

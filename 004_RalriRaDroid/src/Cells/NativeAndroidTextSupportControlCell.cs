@@ -45,15 +45,15 @@ namespace RalriRa.Droid.Cells
 
         private void ItemOnPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEventArgs)
         {
-            if (!(sender is SupportSpecialViewModelItem myItem))
+            if (!(sender is SupportSpecialViewModelItem changedItem))
                 return;
 
             if (propertyChangedEventArgs.PropertyName == nameof(SupportSpecialViewModelItem.SupportValue))
             {
                 // Both fields read indexes 0 and 1, so this path expects SupportValue to hold at
                 // least two entries.
-                EditTextDeviceName.Post(new Java.Lang.Runnable(() => { EditTextDeviceName.Text = myItem.SupportValue[0]; }));
-                EditTextXmlName.Post(new Java.Lang.Runnable(() => { EditTextXmlName.Text = myItem.SupportValue[1]; }));
+                EditTextDeviceName.Post(new Java.Lang.Runnable(() => { EditTextDeviceName.Text = changedItem.SupportValue[0]; }));
+                EditTextXmlName.Post(new Java.Lang.Runnable(() => { EditTextXmlName.Text = changedItem.SupportValue[1]; }));
             }
         }
 
@@ -67,37 +67,37 @@ namespace RalriRa.Droid.Cells
                 {
                     // SupportValue is rebuilt as a new two-element list, device name first and
                     // file name second, so assigning it raises the property change.
-                    var myComputedValue = new List<string>(new string[2]);
-                    myComputedValue[0] = editText.Text;
+                    var newSupportValue = new List<string>(new string[2]);
+                    newSupportValue[0] = editText.Text;
                     // Keeps the stored file name if there is one, and uses an empty string when
                     // the list is too short.
                     if (Item.SupportValue.Count >= 2)
                     {
-                        myComputedValue[1] = Item.SupportValue[1];
+                        newSupportValue[1] = Item.SupportValue[1];
                     }
                     else
                     {
-                        myComputedValue[1] = string.Empty;
+                        newSupportValue[1] = string.Empty;
                     }
 
-                    Item.SupportValue = myComputedValue;
+                    Item.SupportValue = newSupportValue;
                 }
 
                 if (editText.Id == Resource.Id.edit_text_xml_name)
                 {
-                    var myComputedValue = new List<string>(new string[2]);
-                    myComputedValue[1] = editText.Text;
+                    var newSupportValue = new List<string>(new string[2]);
+                    newSupportValue[1] = editText.Text;
                     // Count >= 1 is enough here because only index 0 is read.
                     if (Item.SupportValue.Count >= 1)
                     {
-                        myComputedValue[0] = Item.SupportValue[0];
+                        newSupportValue[0] = Item.SupportValue[0];
                     }
                     else
                     {
-                        myComputedValue[0] = string.Empty;
+                        newSupportValue[0] = string.Empty;
                     }
 
-                    Item.SupportValue = myComputedValue;
+                    Item.SupportValue = newSupportValue;
                 }
             }
         }

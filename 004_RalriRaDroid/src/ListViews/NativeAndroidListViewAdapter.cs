@@ -20,7 +20,7 @@ namespace RalriRa.Droid.ListViews
         /// <summary>
         /// List with all cells
         /// </summary>
-        private readonly System.Collections.Generic.List<INativeCell> _itemList; 
+        private readonly System.Collections.Generic.List<INativeCell> _cells; 
 
         /// <summary>
         /// Android Activity
@@ -36,7 +36,7 @@ namespace RalriRa.Droid.ListViews
             _items = items.ToList();
             // Holds one wrapper per inflated view. A recycled view is mapped back to its wrapper
             // by reference through ViewItem.
-            _itemList = new System.Collections.Generic.List<INativeCell>();
+            _cells = new System.Collections.Generic.List<INativeCell>();
         }
 
         /// <summary>
@@ -125,7 +125,7 @@ namespace RalriRa.Droid.ListViews
                     digitalSupportControlCell = convertView;
                     // Rebinds the wrapper of the recycled view to the item now at this position.
                     // If no wrapper is found, the view keeps its old contents.
-                    _itemList.FirstOrDefault(x => x.ViewItem == digitalSupportControlCell)?.UpdateCell(digitalSupportControlViewModelItem);
+                    _cells.FirstOrDefault(x => x.ViewItem == digitalSupportControlCell)?.UpdateCell(digitalSupportControlViewModelItem);
                 }
                 else //create a new one if item is not in list
                 {
@@ -133,9 +133,9 @@ namespace RalriRa.Droid.ListViews
                     digitalSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidDigitalSupportControlCell, null);
                     // Every inflation adds a wrapper; as the list hands back only views of the row's
                     // type, each view it keeps is inflated once.
-                    _itemList.Add(new NativeAndroidDigitalSupportControlCell(digitalSupportControlCell, digitalSupportControlViewModelItem));
+                    _cells.Add(new NativeAndroidDigitalSupportControlCell(digitalSupportControlCell, digitalSupportControlViewModelItem));
                     // Bound right after creation so a new row shows the item's current values.
-                    _itemList.FirstOrDefault(x => x.ViewItem == digitalSupportControlCell)?.UpdateCell(digitalSupportControlViewModelItem);
+                    _cells.FirstOrDefault(x => x.ViewItem == digitalSupportControlCell)?.UpdateCell(digitalSupportControlViewModelItem);
                 }
                 return digitalSupportControlCell;
             }
@@ -153,15 +153,15 @@ namespace RalriRa.Droid.ListViews
                     if (convertView != null && convertView.Id == Resource.Id.NativeAndroidBitfieldSupportControlCell)
                     {
                         analogSupportControlCell = convertView;
-                        _itemList.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
+                        _cells.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
                     }
                     else //create a new one if item is not in list
                     {
                         analogSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidBitfieldSupportControlCell, null);
-                        _itemList.Add(new NativeAndroidBitfieldSupportControlCell(analogSupportControlCell, analogSupportControlViewModelItem));
+                        _cells.Add(new NativeAndroidBitfieldSupportControlCell(analogSupportControlCell, analogSupportControlViewModelItem));
                         // Same lookup-then-update as the other branches, finding the wrapper just
                         // added.
-                        _itemList.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
+                        _cells.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
                     }
                 }
                 else
@@ -171,13 +171,13 @@ namespace RalriRa.Droid.ListViews
                     if (convertView != null && convertView.Id == Resource.Id.NativeAndroidAnalogSupportControlCell)
                     {
                         analogSupportControlCell = convertView;
-                        _itemList.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
+                        _cells.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
                     }
                     else //create a new one if item is not in list
                     {
                         analogSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidAnalogSupportControlCell, null);
-                        _itemList.Add(new NativeAndroidAnalogSupportControlCell(analogSupportControlCell, analogSupportControlViewModelItem));
-                        _itemList.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
+                        _cells.Add(new NativeAndroidAnalogSupportControlCell(analogSupportControlCell, analogSupportControlViewModelItem));
+                        _cells.FirstOrDefault(x => x.ViewItem == analogSupportControlCell)?.UpdateCell(analogSupportControlViewModelItem);
                     }
                 }
                 return analogSupportControlCell;
@@ -194,13 +194,13 @@ namespace RalriRa.Droid.ListViews
                 if (convertView != null && convertView.Id == Resource.Id.NativeAndroidMultistateSupportControlCell)
                 {
                     multistateSupportControlCell = convertView;
-                    _itemList.FirstOrDefault(x => x.ViewItem == multistateSupportControlCell)?.UpdateCell(multistateSupportControlViewModelItem);
+                    _cells.FirstOrDefault(x => x.ViewItem == multistateSupportControlCell)?.UpdateCell(multistateSupportControlViewModelItem);
                 }
                 else //create a new one if item is not in list
                 {
                     multistateSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidMultistateSupportControlCell, null);
-                    _itemList.Add(new NativeAndroidMultistateSupportControlCell(multistateSupportControlCell, multistateSupportControlViewModelItem));
-                    _itemList.FirstOrDefault(x => x.ViewItem == multistateSupportControlCell)?.UpdateCell(multistateSupportControlViewModelItem);
+                    _cells.Add(new NativeAndroidMultistateSupportControlCell(multistateSupportControlCell, multistateSupportControlViewModelItem));
+                    _cells.FirstOrDefault(x => x.ViewItem == multistateSupportControlCell)?.UpdateCell(multistateSupportControlViewModelItem);
                 }
                 return multistateSupportControlCell;
             }
@@ -216,13 +216,13 @@ namespace RalriRa.Droid.ListViews
                 if (convertView != null && convertView.Id == Resource.Id.NativeAndroidHeaderSupportControlCell)
                 {
                     headerSupportControlCell = convertView;
-                    _itemList.FirstOrDefault(x => x.ViewItem == headerSupportControlCell)?.UpdateCell(headerSupportControlViewModelItem);
+                    _cells.FirstOrDefault(x => x.ViewItem == headerSupportControlCell)?.UpdateCell(headerSupportControlViewModelItem);
                 }
                 else //create a new one if item is not in list
                 {
                     headerSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidHeaderSupportControlCell, null);
-                    _itemList.Add(new NativeAndroidHeaderSupportControlCell(headerSupportControlCell, headerSupportControlViewModelItem));
-                    _itemList.FirstOrDefault(x => x.ViewItem == headerSupportControlCell)?.UpdateCell(headerSupportControlViewModelItem);
+                    _cells.Add(new NativeAndroidHeaderSupportControlCell(headerSupportControlCell, headerSupportControlViewModelItem));
+                    _cells.FirstOrDefault(x => x.ViewItem == headerSupportControlCell)?.UpdateCell(headerSupportControlViewModelItem);
                 }
                 return headerSupportControlCell;
             }
@@ -238,14 +238,14 @@ namespace RalriRa.Droid.ListViews
                 if (convertView != null && convertView.Id == Resource.Id.NativeAndroidTextSupportControlCell)
                 {
                     specialSupportControlCell = convertView;
-                    _itemList.FirstOrDefault(x => x.ViewItem == specialSupportControlCell)?.UpdateCell(specialSupportControlViewModelItem);
+                    _cells.FirstOrDefault(x => x.ViewItem == specialSupportControlCell)?.UpdateCell(specialSupportControlViewModelItem);
                 }
                 else //create a new one if item is not in list
                 {
                     // Special items are rendered with the text cell layout and wrapper.
                     specialSupportControlCell = _context.LayoutInflater.Inflate(Resource.Layout.NativeAndroidTextSupportControlCell, null);
-                    _itemList.Add(new NativeAndroidTextSupportControlCell(specialSupportControlCell, specialSupportControlViewModelItem));
-                    _itemList.FirstOrDefault(x => x.ViewItem == specialSupportControlCell)?.UpdateCell(specialSupportControlViewModelItem);
+                    _cells.Add(new NativeAndroidTextSupportControlCell(specialSupportControlCell, specialSupportControlViewModelItem));
+                    _cells.FirstOrDefault(x => x.ViewItem == specialSupportControlCell)?.UpdateCell(specialSupportControlViewModelItem);
                 }
                 return specialSupportControlCell;
             }

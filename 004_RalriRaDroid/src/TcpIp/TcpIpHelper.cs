@@ -16,7 +16,7 @@ namespace RalriRa.Droid.TcpIp
     public class TcpIpHelper : ITcpIpHelper
     {
         private readonly WifiManager _wifiManager;
-        private bool _mRun;
+        private bool _isRunning;
         private TcpClient? _client;
         public event TcpIpHelperDataReceivedHandler? DataReceived;
         private Task? _task;
@@ -52,22 +52,22 @@ namespace RalriRa.Droid.TcpIp
         {
             // Cleared before Close so the receive loop ends and any chunk still returned is not
             // raised.
-            _mRun = false;
+            _isRunning = false;
             _client?.Close();
             _client = null;
         }
 
         public bool Run(string serverIp, int serverPort)
         {
-            _mRun = true;
+            _isRunning = true;
 
             // An unparsable address leaves ipAddress null, so Run returns false before any client
             // is created.
             IPAddress.TryParse(serverIp, out var ipAddress);
             if (ipAddress == null)
             {
-                _mRun = false;
-                return _mRun;
+                _isRunning = false;
+                return _isRunning;
             }
 
             // A client of an earlier Run is closed, which also ends its receive loop.
@@ -82,8 +82,8 @@ namespace RalriRa.Droid.TcpIp
             catch (Exception)
             {
                 _client.Close();
-                _mRun = false;
-                return _mRun;
+                _isRunning = false;
+                return _isRunning;
             }
             
             // The receive loop runs off the calling thread, so Run returns once the connection is
@@ -99,7 +99,7 @@ namespace RalriRa.Droid.TcpIp
             //the socket must be closed from the client side, otherwise the connection will remain
             //in FIN_WAIT_2 state until the app will be killed
             var buff = new byte[1024];
-            while (_mRun && _client != null)
+            while (_isRunning && _client != null)
             {
                 var bytesLength = _client.Client.Receive(buff);
                 // Zero bytes: the server closed the connection, so this side closes too and the
@@ -111,15 +111,15 @@ namespace RalriRa.Droid.TcpIp
 
                 // Copied because buff is reused on the next Receive. Example: 5 bytes read gives a
                 // 5-byte array.
-                var tmp = new byte[bytesLength];
+                var chunk = new byte[bytesLength];
                 for (var i = 0; i < bytesLength; i++)
                 {
-                    tmp[i] = buff[i];
+                    chunk[i] = buff[i];
                 }
 
-                if (tmp.Length > 0 && _mRun)
+                if (chunk.Length > 0 && _isRunning)
                 {
-                    DataReceived?.Invoke(new EventArgBytes(tmp));
+                    DataReceived?.Invoke(new EventArgBytes(chunk));
                 }
             }
         }
