@@ -264,7 +264,7 @@ namespace Services.BluetoothLE
 
             // Waits until the stack reports Disconnected before reconnecting. There is no upper
             // bound on this wait.
-            while (device?.BleDevice != null && device.BleDevice.State != DeviceState.Disconnected)
+            while (IsDeviceNotDisconnected(device))
             {
                 await Task.Delay(50);
             }
@@ -347,7 +347,7 @@ namespace Services.BluetoothLE
 
             // Disconnects the device in any state but Disconnected, which also cancels a connect
             // still in progress.
-            if (device?.BleDevice != null && device.BleDevice.State != DeviceState.Disconnected)
+            if (IsDeviceNotDisconnected(device))
             {
                 AddToLogFile("StopControlDc");
                 await Disconnect(device);
@@ -474,7 +474,6 @@ namespace Services.BluetoothLE
                 // Recursive retry through OnDeviceNotAbleToConnect, bounded by the retry count and
                 // the timer.
                 return await OnDeviceNotAbleToConnect(device);
-
             }
         }
 
@@ -486,7 +485,7 @@ namespace Services.BluetoothLE
             // The handler is removed before disconnecting so no notification arrives mid-teardown.
             DetachCharacteristicChanged(device?.BleDevice);
 
-            if (device?.BleDevice != null && device.BleDevice.State != DeviceState.Disconnected)
+            if (IsDeviceNotDisconnected(device))
             {
                 try
                 {
@@ -614,6 +613,14 @@ namespace Services.BluetoothLE
         {
             return device != null &&
                    device.BleDevice?.State == DeviceState.Connected;
+        }
+
+        /// <summary>
+        /// True for a device that is connected, connecting or otherwise not yet disconnected.
+        /// </summary>
+        private static bool IsDeviceNotDisconnected(Device device)
+        {
+            return device?.BleDevice != null && device.BleDevice.State != DeviceState.Disconnected;
         }
 
         private bool IsLocationEnabled()

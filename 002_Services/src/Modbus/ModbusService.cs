@@ -178,8 +178,7 @@ namespace Services.Modbus
                     return new byte[] { (byte)FunctionTypes.WriteSingleCoil, (byte)(address >> 8), (byte)address, (byte)(value != 0 ? 0xFF : 0), 0 };
                 case FunctionTypes.WriteSingleRegister:
                     // Negative values of short items go as two's complement.
-                    return new[] { (byte)FunctionTypes.WriteSingleRegister, (byte)(address >> 8)
-, (byte)address, (byte)(value >> 8), (byte)value };
+                    return new[] { (byte)FunctionTypes.WriteSingleRegister, (byte)(address >> 8), (byte)address, (byte)(value >> 8), (byte)value };
                 case FunctionTypes.WriteMultipleCoils:
                     var count = dataType == typeof(Int4U) ? 4 : 8;
                     return CreatePduForMultipleWrite(functionType, address, count, new List<byte> { (byte)(value & (1 << count) - 1) }, dataType);

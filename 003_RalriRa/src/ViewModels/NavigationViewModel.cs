@@ -122,7 +122,6 @@ namespace RalriRa.ViewModels
             // Permissions are requested before the connection is enabled or a device is opened,
             // because enabling may need them.
             await new GetPermissions(CrossPermissions.Current).RequestPermissionsIfNeeded();
-
             if (!_connectionService.IsConnectionOn)
             {
                 _connectionService.EnableConnection();
@@ -348,23 +347,9 @@ namespace RalriRa.ViewModels
 
         private void NavigateToWelcomeViewFromControlOnly()
         {
-            var masterPageModel = _navigationService.MasterPageViewModel;
-            var controlViewType =
-                masterPageModel?.GetViewTypeByEnumValue(NavigationTypes.Control);
-            var supportControlViewType =
-                masterPageModel?.GetViewTypeByEnumValue(NavigationTypes.SupportControl);
-            if (_navigationService.ActiveDetailPage.GetType() == controlViewType ||
-                _navigationService.ActiveDetailPage.GetType() == supportControlViewType)
+            if (DetailViewModelIsControlViewModel())
             {
-                if (_navigationService.RequestedType == controlViewType ||
-                    _navigationService.RequestedType == supportControlViewType)
-                {
-                    Device.BeginInvokeOnMainThread(() =>
-                    {
-                        _navigationService.NavigateTo(typeof(WelcomeView));
-                        InitNavigationItems();
-                    });
-                }
+                NavigateToWelcomeView();
             }
         }
 

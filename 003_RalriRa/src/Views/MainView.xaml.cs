@@ -15,7 +15,6 @@ namespace RalriRa.Views
 			// Only the resolution's side effects matter here, since the returned service is not
 			// kept.
 			NinjectHelper.GetWithArgs<INavigationService>(new ConstructorArgument("masterDetailPage", this));
-
 			InitializeComponent();
 		}
 		protected override bool OnBackButtonPressed()

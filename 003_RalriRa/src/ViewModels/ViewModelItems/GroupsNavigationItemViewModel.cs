@@ -124,7 +124,6 @@ namespace RalriRa.ViewModels.ViewModelItems
 			// Lets the sidebar close before the page switches sub-group.
 			await Task.Delay(300);
 			supportControlViewModel.SelectedSubGroup = this;
-
 		}
 
 		#region properties

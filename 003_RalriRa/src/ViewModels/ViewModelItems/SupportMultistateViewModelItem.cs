@@ -163,7 +163,6 @@ namespace RalriRa.ViewModels.ViewModelItems
                     {
                         var viewModelItem = items.FirstOrDefault(x => x.ControlItemsModel == model) as SupportMultistateViewModelItem;
                         viewModelItem?.UpdateGroupsByEnums(items);
-
                     }
                 }
             }
